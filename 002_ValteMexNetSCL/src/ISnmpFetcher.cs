@@ -53,6 +53,7 @@ namespace ValteMex.Net.SCL
         Timeout,
         FIPSError,
         UnknownError,
+        InsufficientData,
     }
 
 }

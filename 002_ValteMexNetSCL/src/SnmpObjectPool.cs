@@ -6,7 +6,10 @@ using ValteMex.Net.SNMP;
 
 namespace ValteMex.Net.SCL
 {
-    public delegate void GetSnmpDataCallback(List<OidValue> vals, SnmpErrorCode code);
+    /// <summary>
+    /// Called once per request with the returned values and a status code.
+    /// </summary>
+    internal delegate void GetSnmpDataCallback(List<OidValue> vals, SnmpErrorCode code);
 
     public static class SnmpObjectPool
     {
