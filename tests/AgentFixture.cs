@@ -61,8 +61,12 @@ namespace Tests
 
         public void Dispose()
         {
-            _agent.Kill();
-            _agent.WaitForExit();
+            // An agent that could not bind because another one holds the port has exited already.
+            if (!_agent.HasExited)
+            {
+                _agent.Kill();
+                _agent.WaitForExit();
+            }
         }
     }
 
