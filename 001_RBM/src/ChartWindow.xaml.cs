@@ -426,28 +426,7 @@ namespace RBM
 
         private void UpdateStatus(PollResult result)
         {
-            Status status = Status.Unknown;
-            // Status stays Unknown unless both directions are valid and both thresholds are
-            // positive.
-            if (result.IsTrafficInValid && result.IsTrafficOutValid && PollTaskInfo.Warning > 0 && PollTaskInfo.Critical > 0)
-            {
-                // Percent is truncated toward zero; 95.9% gives 95, and the checks use strictly
-                // greater than.
-                int percentIn = (int)(100 * result.TrafficIn / PollTaskInfo.PI_Interface.SpeedAtDiscovery);
-                int percentOut = (int)(100 * result.TrafficOut / PollTaskInfo.PI_Interface.SpeedAtDiscovery);
-                if (percentIn > PollTaskInfo.Critical || percentOut > PollTaskInfo.Critical)
-                {
-                    status = Status.Critical;
-                }
-                else if (percentIn > PollTaskInfo.Warning || percentOut > PollTaskInfo.Warning)
-                {
-                    status = Status.Warning;
-                }
-                else
-                {
-                    status = Status.Good;
-                }
-            }
+            Status status = PollTaskInfo.GetStatus(result);
             Status = status;
             statusImage.Source = GetStatusImage(status);
             statusImage.ToolTip = status.ToString();

@@ -2704,13 +2704,13 @@ namespace RBM
             SNMPV3CredentialInfo.Instance.Context = noCred ? string.Empty : cred.V3Credential.ContextName;
 
             bool isAuthKey = (!noCred && !string.IsNullOrEmpty(cred.V3Credential.AuthKey));
-            bool isEncrKey = (!noCred && !string.IsNullOrEmpty(cred.V3Credential.EncryptionKey));
+            bool isEncrKey = (!noCred && !string.IsNullOrEmpty(cred.V3Credential.PrivacyKey));
 
             SNMPV3CredentialInfo.Instance.Authentication = noCred ? string.Empty : (isAuthKey ? cred.V3Credential.AuthKey : cred.V3Credential.AuthPassword);            
-            SNMPV3CredentialInfo.Instance.Encryption = noCred ? string.Empty : (string.IsNullOrEmpty(cred.V3Credential.EncryptionPassword) ? cred.V3Credential.EncryptionKey : cred.V3Credential.EncryptionPassword);            
+            SNMPV3CredentialInfo.Instance.Encryption = noCred ? string.Empty : (string.IsNullOrEmpty(cred.V3Credential.PrivacyPassword) ? cred.V3Credential.PrivacyKey : cred.V3Credential.PrivacyPassword);            
             
             cbSNMPAuthentication.SelectedIndex = noCred ? 0 : (int)cred.V3Credential.AuthType;
-            cbSNMPEncryption.SelectedIndex = noCred ? 0 : (int)cred.V3Credential.EncryptionType;
+            cbSNMPEncryption.SelectedIndex = noCred ? 0 : (int)cred.V3Credential.PrivacyType;
             cbSNMPAuthenticationPassword.IsChecked = isAuthKey;
             cbSNMPEncryptionPassword.IsChecked = isEncrKey;            
         }
