@@ -49,13 +49,30 @@ namespace Tests
 
         static bool Answers()
         {
-            var info = new ProcessStartInfo("snmpget", "-m \"\" -v2c -c public -t 0.2 -r 0 127.0.0.1 1.3.6.1.2.1.1.5.0");
+            return Tool("snmpget", "-t 0.2 -r 0 127.0.0.1 1.3.6.1.2.1.1.5.0") != null;
+        }
+
+        /// <summary>
+        /// The values of a subtree as net-snmp's snmpwalk reads them with community public.
+        /// </summary>
+        public static string[] Walk(string oid)
+        {
+            return Tool("snmpwalk", "-Oqv 127.0.0.1 " + oid).Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+        }
+
+        /// <summary>
+        /// Runs a net-snmp tool with v2c community public; null when it fails.
+        /// </summary>
+        static string Tool(string name, string args)
+        {
+            var info = new ProcessStartInfo(name, "-m \"\" -v2c -c public " + args);
             info.UseShellExecute = false;
             info.RedirectStandardOutput = info.RedirectStandardError = true;
-            using (var probe = Process.Start(info))
+            using (var tool = Process.Start(info))
             {
-                probe.WaitForExit();
-                return probe.ExitCode == 0;
+                string output = tool.StandardOutput.ReadToEnd();
+                tool.WaitForExit();
+                return tool.ExitCode == 0 ? output : null;
             }
         }
 
