@@ -27,7 +27,7 @@ namespace ValteMex.Net.SCL {
 			this.RowIdx = rowIndex.Trim('.');
 			this.StartIndex = startIdx.Trim('.');
 			this.ColumnIdx = columnIdx.Trim('.');
-			this.TargetOid = this.TableOid + '.' + this.ColumnIdx + '.' + this.RowIdx;
+			this.TargetOid = this.TableOid + ".1." + this.ColumnIdx + '.' + this.RowIdx;
 		}
 
 		/// <summary>
@@ -87,8 +87,8 @@ namespace ValteMex.Net.SCL {
 		/// Begins to find the prior index.  This will trigger the <see cref="Finished"/> event when complete.
 		/// </summary>
 		public void BeginFind() {
-			// Start at the beginning of the column
-			string oid = this.TableOid + '.' + this.RowIdx + '.' + this.StartIndex;
+			// Start at the beginning of the column, under the table's entry node ".1"
+			string oid = this.TableOid + ".1." + this.ColumnIdx;
 			BeginFindInternal(oid);
 		}
 
@@ -105,7 +105,7 @@ namespace ValteMex.Net.SCL {
 			// If using getbulk, a failure could be attributed to a device problem, so switch to getnext
 			if (!this._forceGetNext && _queryType == SNMPQueryType.GetBulk && code != SnmpErrorCode.Success && code != SnmpErrorCode.MIBNameNotFound) {
 				_forceGetNext = true;
-				BeginFindInternal(this.TableOid + '.' + this.RowIdx + '.' + this.StartIndex);
+				BeginFind();
 				return;
 			}
 

@@ -123,16 +123,16 @@ namespace ValteMex.Net.SCL
                 _prevIndex = OidHelper.ExtractIndex(_tableOid.Oid, vals[0].Oid);
                 _curColumn = OidHelper.ExtractColumnIndex(_tableOid.Oid, vals[0].Oid);
 
-                // if we guessed correctly, the prevIndex found (because it's the very tippity-top-most left-most table of the table) is equal to the index, 
-                // so we can skip right to the walking.
+                // if we guessed correctly, the wanted row is the very first row of the table; it has
+                // no prior index, so each column is walked from its start.
                 if (String.Equals(_index, _prevIndex))
                 {
+                    _prevIndex = null;
                     this.BeginWalkColumns();
                     return;
                 }
 
-                // PriorIndexFinder searches this column for the index before _index, starting from
-                // the first row's index.
+                // PriorIndexFinder searches this column from its start for the index before _index.
                 _idxFinder = new PriorIndexFinder(_tableOid.Oid, _index, _curColumn.ToString(), _prevIndex, _context);
                 _idxFinder.Finished += FindPrevIndexCallback;
                 _idxFinder.BeginFind();
@@ -173,9 +173,10 @@ namespace ValteMex.Net.SCL
 
         private void BeginWalkColumns()
         {
-            // Table OID, column number and starting index. For example, 1.3.6.1.2.1.2.2.1, column
-            // 3 and index 4 give 1.3.6.1.2.1.2.2.1.3.4.
-            string queryOid = _tableOid.Oid + '.' + _curColumn + '.' + _prevIndex;
+            // Cells live under the table's entry node ".1": table OID, ".1", column number and the
+            // prior index, if any. For example, 1.3.6.1.2.1.2.2, column 3 and index 4 give
+            // 1.3.6.1.2.1.2.2.1.3.4; with no prior index the walk starts at 1.3.6.1.2.1.2.2.1.3.
+            string queryOid = _tableOid.Oid + ".1." + _curColumn + (_prevIndex == null ? "" : "." + _prevIndex);
             SNMPRequest request = SnmpObjectPool.TranslateRequest(_context, new string[] { queryOid }, SNMPQueryType.Walk, 1, 0);
             SnmpObjectPool.BeginGetSnmpData(request, WalkColumnsCallback);
         }
@@ -196,7 +197,7 @@ namespace ValteMex.Net.SCL
                     this.Values = new List<OidValue>();
                 }
 
-                string colOid = _tableOid.Oid + '.' + _curColumn + '.' + _index;
+                string colOid = _tableOid.Oid + ".1." + _curColumn + '.' + _index;
 
                 // The position of the returned OID against the wanted cell picks one of three
                 // branches: past it, before it, or on it.
