@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Threading;
 using ValteMex.Net.SCL;
@@ -45,6 +47,21 @@ namespace Tests
                 Timeout = TimeSpan.FromMilliseconds(500),
                 Retries = 0
             };
+        }
+
+        /// <summary>
+        /// What snmpwalk reads from the agent under the OID: OID (no leading dot) to value text.
+        /// </summary>
+        public static Dictionary<string, string> Walk(string oid)
+        {
+            var info = new ProcessStartInfo("snmpwalk", "-m \"\" -On -Oqt -v2c -c public 127.0.0.1 " + oid);
+            info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
+            using (var walk = Process.Start(info))
+            {
+                return walk.StandardOutput.ReadToEnd().Split('\n').Where(l => l.StartsWith("."))
+                    .ToDictionary(l => l.Substring(1, l.IndexOf(' ') - 1), l => l.Substring(l.IndexOf(' ') + 1).Trim('"'));
+            }
         }
 
         static bool Answers()
