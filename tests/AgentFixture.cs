@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Threading;
 using ValteMex.Net.SCL;
@@ -33,6 +35,8 @@ namespace Tests
             {
                 Thread.Sleep(100);
             }
+            // The agent reloads its interface counters every 3 s; make it read them on each request.
+            Tool("snmpset", "-c private 127.0.0.1 1.3.6.1.4.1.8072.1.5.3.1.2.1.3.6.1.2.1.2.2 i 0");
         }
 
         public static SnmpContext V2c(string community = "public", int port = 161)
@@ -47,25 +51,26 @@ namespace Tests
             };
         }
 
+        /// <summary>
+        /// What snmpwalk reads from the agent under the OID: OID (no leading dot) to value text.
+        /// </summary>
+        public static Dictionary<string, string> Walk(string oid)
+        {
+            return Tool("snmpwalk", "-c public -On -Oqt 127.0.0.1 " + oid).Split('\n').Where(l => l.StartsWith("."))
+                .ToDictionary(l => l.Substring(1, l.IndexOf(' ') - 1), l => l.Substring(l.IndexOf(' ') + 1).Trim('"'));
+        }
+
         static bool Answers()
         {
-            return Tool("snmpget", "-t 0.2 -r 0 127.0.0.1 1.3.6.1.2.1.1.5.0") != null;
+            return Tool("snmpget", "-c public -t 0.2 -r 0 127.0.0.1 1.3.6.1.2.1.1.5.0") != null;
         }
 
         /// <summary>
-        /// The values of a subtree as net-snmp's snmpwalk reads them with community public.
-        /// </summary>
-        public static string[] Walk(string oid)
-        {
-            return Tool("snmpwalk", "-Oqv 127.0.0.1 " + oid).Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
-        }
-
-        /// <summary>
-        /// Runs a net-snmp tool with v2c community public; null when it fails.
+        /// Runs a net-snmp tool on v2c; null when it fails.
         /// </summary>
         static string Tool(string name, string args)
         {
-            var info = new ProcessStartInfo(name, "-m \"\" -v2c -c public " + args);
+            var info = new ProcessStartInfo(name, "-m \"\" -v2c " + args);
             info.UseShellExecute = false;
             info.RedirectStandardOutput = info.RedirectStandardError = true;
             using (var tool = Process.Start(info))
