@@ -232,11 +232,11 @@ namespace RBM
             // FreeUp wait
             lock (_tasksQueueSyncObject)
             {
-                Monitor.Pulse(_tasksQueueSyncObject);
+                Monitor.PulseAll(_tasksQueueSyncObject);
             }
             lock (_responsesQueueSyncObject)
             {
-                Monitor.Pulse(_responsesQueueSyncObject);
+                Monitor.PulseAll(_responsesQueueSyncObject);
             }
         }
 

@@ -191,9 +191,9 @@ namespace ValteMex.Net.SNMP
                     process.Start();
                     query.Process = process;
                 }
-                System.Threading.Tasks.Task<string> stderr = process.StandardError.ReadToEndAsync();
+                // The tools write a few lines to stderr at most, so reading it second cannot block.
                 output = process.StandardOutput.ReadToEnd();
-                error = stderr.Result;
+                error = process.StandardError.ReadToEnd();
                 process.WaitForExit();
                 return process.ExitCode;
             }

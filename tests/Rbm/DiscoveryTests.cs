@@ -54,7 +54,7 @@ namespace Tests.Rbm
 
             Assert.Null(Discover(discovery, found));
 
-            Assert.Equal(AgentFixture.Walk("1.3.6.1.2.1.2.2.1.2").Select(d => d.Trim('"')), found.Select(i => i.LongDisplayName));
+            Assert.Equal(AgentFixture.Walk("1.3.6.1.2.1.2.2.1.2").Values, found.Select(i => i.LongDisplayName));
             Assert.Equal(10e6, found.Single(i => i.LongDisplayName == "lo").SpeedAtDiscovery);
             Assert.All(found, i => Assert.Equal(counters64, discovery.Are64bitCountersSupported(i)));
             Assert.Equal(AgentFixture.SysName, host.DisplayName);
