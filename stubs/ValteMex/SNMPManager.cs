@@ -41,6 +41,19 @@ namespace ValteMex.Net.SNMP
         private const uint NoSuchObject = 31002;
         private const uint UnknownError = 31000;
 
+        /// <summary>
+        /// The types whose value is the tool's text as it stands.
+        /// </summary>
+        private static readonly Dictionary<string, SNMPValueType> PlainTypes = new Dictionary<string, SNMPValueType>
+        {
+            { "INTEGER", SNMPValueType.asnInteger },
+            { "Counter32", SNMPValueType.asnCounter },
+            { "Gauge32", SNMPValueType.asnGuage },
+            { "Counter64", SNMPValueType.asnCounter64 },
+            { "UInteger32", SNMPValueType.asnUInt32 },
+            { "Opaque", SNMPValueType.asnOpaque }
+        };
+
         private static readonly Regex VarBindLine = new Regex(@"^\.?(\d+(?:\.\d+)*) = (.*)$");
         private static readonly Regex TypedValue = new Regex(@"^([\w -]+?): ?(.*)$");
 
@@ -324,28 +337,15 @@ namespace ValteMex.Net.SNMP
             Match typed = TypedValue.Match(text);
             string type = typed.Success ? typed.Groups[1].Value : text;
             string data = typed.Success ? typed.Groups[2].Value.Trim() : string.Empty;
+            SNMPValueType plainType;
+            if (PlainTypes.TryGetValue(type, out plainType))
+            {
+                result.ValueType = plainType;
+                result.Value = data;
+                return result;
+            }
             switch (type)
             {
-                case "INTEGER":
-                    result.ValueType = SNMPValueType.asnInteger;
-                    result.Value = data;
-                    break;
-                case "Counter32":
-                    result.ValueType = SNMPValueType.asnCounter;
-                    result.Value = data;
-                    break;
-                case "Gauge32":
-                    result.ValueType = SNMPValueType.asnGuage;
-                    result.Value = data;
-                    break;
-                case "Counter64":
-                    result.ValueType = SNMPValueType.asnCounter64;
-                    result.Value = data;
-                    break;
-                case "UInteger32":
-                    result.ValueType = SNMPValueType.asnUInt32;
-                    result.Value = data;
-                    break;
                 case "Timeticks":
                     // "(12345) 0:02:03.45": the number in brackets counts hundredths.
                     result.ValueType = SNMPValueType.asnTimeTicks;
@@ -366,10 +366,6 @@ namespace ValteMex.Net.SNMP
                     result.ValueType = type == "BITS" ? SNMPValueType.asnBits
                         : type == "Network Address" ? SNMPValueType.asnNsapAddress : SNMPValueType.asnString;
                     SetBytes(result, HexBytes(data));
-                    break;
-                case "Opaque":
-                    result.ValueType = SNMPValueType.asnOpaque;
-                    result.Value = data;
                     break;
                 case "NULL":
                     result.ValueType = SNMPValueType.asnNull;

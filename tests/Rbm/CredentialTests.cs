@@ -9,14 +9,8 @@ using Xunit;
 namespace Tests.Rbm
 {
     [Collection("agent")]
-    public class CredentialTests
+    public class CredentialTests : AgentTest
     {
-        public CredentialTests()
-        {
-            Settings.SNMPTimeout = 300;
-            Settings.SNMPRetries = 0;
-        }
-
         internal static SNMPCredential V3(string name, string authPassword, string authKey = "")
         {
             var handle = new CV3SessionHandle

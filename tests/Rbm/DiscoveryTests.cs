@@ -7,21 +7,8 @@ using Xunit;
 namespace Tests.Rbm
 {
     [Collection("agent")]
-    public class DiscoveryTests
+    public class DiscoveryTests : AgentTest
     {
-        public DiscoveryTests()
-        {
-            Settings.SNMPTimeout = 300;
-            Settings.SNMPRetries = 0;
-        }
-
-        internal static Host Agent(string community, byte version = 2)
-        {
-            Host host = Host.ValidateHostInfo("127.0.0.1");
-            host.SnmpCredentialInfo = new SNMPCredentialInfo(new SNMPCredential(version, community, null));
-            return host;
-        }
-
         /// <summary>
         /// Runs discovery as the wizard does; cancels it at once when asked.
         /// </summary>

@@ -9,12 +9,10 @@ using Xunit;
 namespace Tests.Rbm
 {
     [Collection("agent")]
-    public class MonitoringTests
+    public class MonitoringTests : AgentTest
     {
         public MonitoringTests()
         {
-            Settings.SNMPTimeout = 300;
-            Settings.SNMPRetries = 0;
             // A manager's listeners each hold a pool thread; a slowly growing pool delays polls.
             ThreadPool.SetMinThreads(32, 32);
         }
@@ -45,7 +43,7 @@ namespace Tests.Rbm
             {
                 PollTaskManager manager = StartManager(1000, polled);
                 int other = int.Parse(AgentFixture.Walk("1.3.6.1.2.1.2.2.1.1").Values.Last());
-                PollTask task = manager.CreateTaskForInterfaces(new List<PI_Interface>() { Interface(1, true), Interface(other) }, DiscoveryTests.Agent("public"), false);
+                PollTask task = manager.CreateTaskForInterfaces(new List<PI_Interface>() { Interface(1, true), Interface(other) }, Agent("public"), false);
                 manager.ExecutePendingTasks();
 
                 Assert.True(polled.WaitOne(5000));
@@ -73,7 +71,7 @@ namespace Tests.Rbm
             using (var polled = new AutoResetEvent(false))
             {
                 PollTaskManager manager = StartManager(60000, polled);
-                PollTask task = manager.CreateTaskForInterfaces(new List<PI_Interface>() { Interface(1) }, DiscoveryTests.Agent("wrong"));
+                PollTask task = manager.CreateTaskForInterfaces(new List<PI_Interface>() { Interface(1) }, Agent("wrong"));
 
                 Assert.True(polled.WaitOne(5000));
                 manager.Stop();
@@ -87,13 +85,13 @@ namespace Tests.Rbm
         public void InterfacesAreGroupedByAddressAndCredentialUpToTheLimit()
         {
             var manager = new PollTaskManager(null, 1, 1, 2);
-            Host host = DiscoveryTests.Agent("public");
+            Host host = Agent("public");
             PI_Interface second = Interface(2), third = Interface(3);
 
             PollTask first = manager.CreateTaskForInterfaces(new List<PI_Interface>() { Interface(1) }, host, false);
-            Assert.Same(first, manager.CreateTaskForInterfaces(new List<PI_Interface>() { second }, DiscoveryTests.Agent("public"), false));
+            Assert.Same(first, manager.CreateTaskForInterfaces(new List<PI_Interface>() { second }, Agent("public"), false));
             PollTask full = manager.CreateTaskForInterfaces(new List<PI_Interface>() { third }, host, false);
-            PollTask otherCredential = manager.CreateTaskForInterfaces(new List<PI_Interface>() { Interface(1) }, DiscoveryTests.Agent("private"), false);
+            PollTask otherCredential = manager.CreateTaskForInterfaces(new List<PI_Interface>() { Interface(1) }, Agent("private"), false);
 
             Assert.NotSame(first, full);
             Assert.Same(host, full.Host);

@@ -9,14 +9,8 @@ using Xunit;
 namespace Tests.Rbm
 {
     [Collection("agent")]
-    public class PersistenceTests
+    public class PersistenceTests : AgentTest
     {
-        public PersistenceTests()
-        {
-            Settings.SNMPTimeout = 300;
-            Settings.SNMPRetries = 0;
-        }
-
         [Fact]
         public void SavedSettingsLoadBack()
         {
