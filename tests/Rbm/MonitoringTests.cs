@@ -11,12 +11,6 @@ namespace Tests.Rbm
     [Collection("agent")]
     public class MonitoringTests : AgentTest
     {
-        public MonitoringTests()
-        {
-            // A manager's listeners each hold a pool thread; a slowly growing pool delays polls.
-            ThreadPool.SetMinThreads(32, 32);
-        }
-
         static PI_Interface Interface(int index, bool counters64 = false)
         {
             return new PI_Interface() { Index = index, IfxCountersSupported = counters64, SpeedAtDiscovery = 10e6 };
@@ -46,7 +40,8 @@ namespace Tests.Rbm
                 PollTask task = manager.CreateTaskForInterfaces(new List<PI_Interface>() { Interface(1, true), Interface(other) }, Agent("public"), false);
                 manager.ExecutePendingTasks();
 
-                Assert.True(polled.WaitOne(5000));
+                // The first poll's stats can wait for the pool to start the listeners: count from the second.
+                Assert.True(polled.WaitOne(5000) && polled.WaitOne(5000));
                 const int sent = 1000 * 1000;
                 for (int i = 0; i < 1000; i++)
                 {
