@@ -37,6 +37,8 @@ namespace Tests
             }
             // The agent reloads its interface counters every 3 s; make it read them on each request.
             Tool("snmpset", "-c private 127.0.0.1 1.3.6.1.4.1.8072.1.5.3.1.2.1.3.6.1.2.1.2.2 i 0");
+            // A sysContact fixed in the config could not be written, so it is set here.
+            Tool("snmpset", "-c private 127.0.0.1 1.3.6.1.2.1.1.4.0 s " + SysContact);
         }
 
         public static SnmpContext V2c(string community = "public", int port = 161)

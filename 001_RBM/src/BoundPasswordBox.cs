@@ -11,7 +11,7 @@ namespace RBM
     {
         public static readonly DependencyProperty BoundPasswordProperty = DependencyProperty.RegisterAttached(
             "BoundPassword", typeof(string), typeof(BoundPasswordBox),
-            new FrameworkPropertyMetadata(string.Empty, OnBoundPasswordChanged));
+            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnBoundPasswordChanged));
 
         /// <summary>
         /// Static, so it is shared by every PasswordBox using this helper; it only holds for the

@@ -43,7 +43,7 @@ namespace RBM
     }
 
     /// <summary>
-    /// Tests a credential against a host by reading its sysContact.
+    /// Tests a credential against a host by reading its sysContact and writing the value read back.
     /// </summary>
     public class SNMPCredentialTester
     {
@@ -51,15 +51,20 @@ namespace RBM
 
         /// <summary>
         /// Sends the read at once and returns; the callback gets the handle when the test ends.
-        /// A v2c credential that gets no answer is tried again on v1.
+        /// A v2c credential that gets no answer is tried again on v1. Without a credential there is
+        /// no test and null is returned.
         /// </summary>
         public IAsyncResult BeginCredentialTest(Host host, SNMPCredential credential, AsyncCallback callback, object state)
         {
+            if (credential == null)
+            {
+                return null;
+            }
             CredentialTestAsyncResult result = new CredentialTestAsyncResult(state, new SNMPManager());
-            // A retry on v1 is sent while the first request is still counted, so the test only
-            // completes after the last reply.
+            // A retry on v1 or the write is sent while the request before it is still counted, so
+            // the test only completes after the last reply.
             result.SetDoneSending();
-            SendRequest(host, credential, credential.Version, result, callback);
+            SendRequest(host, credential, credential.Version, null, result, callback);
             return result;
         }
 
@@ -73,7 +78,10 @@ namespace RBM
             return result.CallResult;
         }
 
-        private void SendRequest(Host host, SNMPCredential credential, int version, CredentialTestAsyncResult result, AsyncCallback callback)
+        /// <summary>
+        /// Reads sysContact, or writes the given value to it.
+        /// </summary>
+        private void SendRequest(Host host, SNMPCredential credential, int version, string contact, CredentialTestAsyncResult result, AsyncCallback callback)
         {
             SNMPRequest request = new SNMPRequest();
             request.SNMPVersion = version;
@@ -87,37 +95,51 @@ namespace RBM
             }
             request.IP = host.IPAddress;
             request.OIDs.Add(SysContactOid);
-            request.QueryType = SNMPQueryType.Get;
+            request.QueryType = contact == null ? SNMPQueryType.Get : SNMPQueryType.Set;
+            request.Values.Add(contact);
             request.Timeout = TimeSpan.FromMilliseconds(Settings.SNMPTimeout);
             request.Retries = Settings.SNMPRetries;
-            request.SetCallbackDelegate(response => OnReply(host, credential, version, response, result, callback));
+            request.SetCallbackDelegate(response => OnReply(host, credential, version, contact, response, result, callback));
 
             result.IncrementRequests();
             int errorCode;
             string errorMessage;
             if (!result.SNMPManager.BeginQuery(request, false, out errorCode, out errorMessage))
             {
-                OnReply(host, credential, version, new SNMPResponse() { ErrorNumber = (uint)errorCode }, result, callback);
+                OnReply(host, credential, version, contact, new SNMPResponse() { ErrorNumber = (uint)errorCode }, result, callback);
             }
         }
 
-        private void OnReply(Host host, SNMPCredential credential, int version, SNMPResponse response, CredentialTestAsyncResult result, AsyncCallback callback)
+        private void OnReply(Host host, SNMPCredential credential, int version, string contact, SNMPResponse response, CredentialTestAsyncResult result, AsyncCallback callback)
         {
             SnmpErrorCode code = SnmpUtils.TranslateCode(response.ErrorNumber);
-            if (code == SnmpErrorCode.Timeout && version == 2)
+            bool onV1 = version == 1 && credential.Version == 2;
+            if (code == SnmpErrorCode.Timeout && version == 2 && contact == null)
             {
-                SendRequest(host, credential, 1, result, callback);
+                SendRequest(host, credential, 1, null, result, callback);
+            }
+            else if (code == SnmpErrorCode.Success && contact == null && !result.IsCompleted)
+            {
+                result.SetWorkingCredential(credential);
+                result.sysContact = response.OIDs[0].Value;
+                SendRequest(host, credential, version, result.sysContact, result, callback);
+            }
+            else if (contact != null && !result.IsCompleted)
+            {
+                // The read passed; the write decides between a full and a read-only pass.
+                CredentialTestResultType written = onV1 ? CredentialTestResultType.PassedV1 : CredentialTestResultType.Passed;
+                CredentialTestResultType refused = onV1 ? CredentialTestResultType.PassedV1FailedRW : CredentialTestResultType.PassedROFailedRW;
+                result.CallResult = new CredentialTestResult()
+                {
+                    ResultType = code == SnmpErrorCode.Success ? written : refused,
+                    Error = SnmpUtils.LookupErrorMessage(code)
+                };
             }
             else if (!result.IsCompleted)
             {
                 CredentialTestResult outcome = new CredentialTestResult() { Error = SnmpUtils.LookupErrorMessage(code) };
                 switch (code)
                 {
-                    case SnmpErrorCode.Success:
-                        result.SetWorkingCredential(credential);
-                        result.sysContact = response.OIDs[0].Value;
-                        outcome.ResultType = version == 1 && credential.Version == 2 ? CredentialTestResultType.PassedV1 : CredentialTestResultType.Passed;
-                        break;
                     case SnmpErrorCode.OIDNotFound:
                         outcome.ResultType = CredentialTestResultType.HostDoesNotSupportsysContact;
                         break;

@@ -1,6 +1,6 @@
 // Stand-in for the query manager of the maker's SNMP engine ValteMex.Net.SNMP, which cannot be had
 // here. It hands the protocol work to Debian net-snmp's command-line tools (package "snmp"):
-// snmpget, snmpgetnext and snmpbulkget, run on a worker thread, and maps their output and errors
+// snmpget, snmpgetnext, snmpbulkget and snmpset, run on a worker thread, and maps their output and errors
 // to the engine's reply and error numbers.
 using System;
 using System.Collections.Generic;
@@ -31,6 +31,8 @@ namespace ValteMex.Net.SNMP
             new[] { "Decryption error", "31210" },
             new[] { "authorizationError", "31211" },
             new[] { "noAccess", "31211" },
+            new[] { "notWritable", "31211" },
+            new[] { "readOnly", "31211" },
             new[] { "noSuchName", "31002" },
             new[] { "Unknown Object Identifier", "31204" },
             new[] { "Invalid object identifier", "31204" },
@@ -39,6 +41,7 @@ namespace ValteMex.Net.SNMP
         };
 
         private const uint NoSuchObject = 31002;
+        private const uint AccessRefused = 31211;
         private const uint UnknownError = 31000;
 
         /// <summary>
@@ -111,7 +114,8 @@ namespace ValteMex.Net.SNMP
         {
             SNMPResponse response = new SNMPResponse();
             response.UserObject = request.UserObject;
-            bool readsNext = request.QueryType != SNMPQueryType.Get && request.QueryType != SNMPQueryType.WalkGetList;
+            bool readsNext = request.QueryType != SNMPQueryType.Get && request.QueryType != SNMPQueryType.WalkGetList
+                && request.QueryType != SNMPQueryType.Set;
 
             response.ErrorNumber = FipsError(request);
             if (response.ErrorNumber == 0)
@@ -126,6 +130,11 @@ namespace ValteMex.Net.SNMP
                 if (exitCode != 0 || error.Trim().Length > 0)
                 {
                     uint code = TranslateError(error);
+                    // A v1 agent refuses a set with noSuchName.
+                    if (request.QueryType == SNMPQueryType.Set && code == NoSuchObject)
+                    {
+                        code = AccessRefused;
+                    }
                     // A v1 get-next past the end of the MIB answers noSuchName: the walk is over.
                     if (!(readsNext && code == NoSuchObject))
                     {
@@ -167,6 +176,9 @@ namespace ValteMex.Net.SNMP
                     tool = "snmpbulkget";
                     args.AppendFormat("-Cn{0} -Cr{1} ", request.NonRepeaters, request.MaxReps);
                     break;
+                case SNMPQueryType.Set:
+                    tool = "snmpset";
+                    break;
                 default:
                     tool = "snmpgetnext";
                     break;
@@ -181,9 +193,13 @@ namespace ValteMex.Net.SNMP
             args.Append(request.IP.AddressFamily == AddressFamily.InterNetworkV6
                 ? string.Format("udp6:[{0}]:{1}", request.IP, request.TargetPort)
                 : string.Format("{0}:{1}", request.IP, request.TargetPort));
-            foreach (string oid in request.OIDs)
+            for (int i = 0; i < request.OIDs.Count; i++)
             {
-                args.Append(' ').Append(Quote(oid));
+                args.Append(' ').Append(Quote(request.OIDs[i]));
+                if (request.QueryType == SNMPQueryType.Set)
+                {
+                    args.Append(" s ").Append(Quote(request.Values[i]));
+                }
             }
 
             ProcessStartInfo info = new ProcessStartInfo(tool, args.ToString());

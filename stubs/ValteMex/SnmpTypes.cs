@@ -8,7 +8,7 @@ namespace ValteMex.Net.SNMP
 {
     /// <summary>
     /// Get and WalkGetList read the listed OIDs; GetNext, Next and Walk read the OID after each;
-    /// GetBulk reads with non-repeaters and max-repetitions.
+    /// GetBulk reads with non-repeaters and max-repetitions; Set writes each OID's string from Values.
     /// </summary>
     public enum SNMPQueryType
     {
@@ -17,7 +17,8 @@ namespace ValteMex.Net.SNMP
         Next,
         Walk,
         WalkGetList,
-        GetBulk
+        GetBulk,
+        Set
     }
 
     /// <summary>
@@ -109,6 +110,7 @@ namespace ValteMex.Net.SNMP
             SNMPVersion = 2;
             TargetPort = 161;
             OIDs = new List<string>();
+            Values = new List<string>();
             Timeout = TimeSpan.FromSeconds(2);
             Retries = 1;
         }
@@ -119,6 +121,7 @@ namespace ValteMex.Net.SNMP
         public IPAddress IP { get; set; }
         public int TargetPort { get; set; }
         public List<string> OIDs { get; private set; }
+        public List<string> Values { get; private set; }
         public SNMPQueryType QueryType { get; set; }
         public int NonRepeaters { get; set; }
         public int MaxReps { get; set; }

@@ -11,6 +11,8 @@ namespace Tests.Rbm
     [Collection("agent")]
     public class CredentialTests : AgentTest
     {
+        const string Refused = "Insufficient SNMP priviliges for the given operation.";
+
         internal static SNMPCredential V3(string name, string authPassword, string authKey = "")
         {
             var handle = new CV3SessionHandle
@@ -26,36 +28,51 @@ namespace Tests.Rbm
             return new SNMPCredential(3, null, handle, name);
         }
 
-        static SNMPCredential Credential(string community, string v3Password)
+        static SNMPCredential Credential(string community, string v3User, string v3Password)
         {
-            return community != null ? new SNMPCredential(2, community, null) : V3("v3", v3Password);
+            if (community != null)
+            {
+                return new SNMPCredential(2, community, null);
+            }
+            SNMPCredential credential = V3("v3", v3Password);
+            credential.V3Credential.Username = v3User;
+            if (v3User == "authOnlyUser")
+            {
+                credential.V3Credential.PrivacyType = SNMPPriv.None;
+            }
+            return credential;
         }
 
         [Theory]
-        [InlineData("public", null, CredentialTestResultType.Passed, "")]
-        [InlineData("v1only", null, CredentialTestResultType.PassedV1, "")]
-        [InlineData("wrong", null, CredentialTestResultType.Failed, "Timeout")]
-        [InlineData(null, "authPass123", CredentialTestResultType.Passed, "")]
-        [InlineData(null, "wrongPass123", CredentialTestResultType.Failed, "Insufficient SNMP priviliges for the given operation.")]
-        public void CredentialTestReadsSysContact(string community, string v3Password, CredentialTestResultType expected, string error)
+        [InlineData("private", null, null, CredentialTestResultType.Passed, "")]
+        [InlineData("public", null, null, CredentialTestResultType.PassedROFailedRW, Refused)]
+        [InlineData("v1only", null, null, CredentialTestResultType.PassedV1FailedRW, Refused)]
+        [InlineData("wrong", null, null, CredentialTestResultType.Failed, "Timeout")]
+        [InlineData(null, "authPrivUser", "authPass123", CredentialTestResultType.Passed, "")]
+        [InlineData(null, "authOnlyUser", "authPass123", CredentialTestResultType.PassedROFailedRW, Refused)]
+        [InlineData(null, "authPrivUser", "wrongPass123", CredentialTestResultType.Failed, Refused)]
+        public void CredentialTestReadsAndWritesBackSysContact(string community, string v3User, string v3Password, CredentialTestResultType expected, string error)
         {
             var host = Host.ValidateHostInfo("127.0.0.1");
             var tester = new SNMPCredentialTester();
 
-            IAsyncResult handle = tester.BeginCredentialTest(host, Credential(community, v3Password), null, null);
+            IAsyncResult handle = tester.BeginCredentialTest(host, Credential(community, v3User, v3Password), null, null);
             CredentialTestResult result = tester.EndCredentialTest(handle);
 
             Assert.Equal(expected, result.ResultType);
             Assert.Equal(error, result.Error);
-            Assert.Equal(error.Length == 0 ? AgentFixture.SysContact : "", ((CredentialTestAsyncResult)handle).sysContact);
+            bool read = expected != CredentialTestResultType.Failed;
+            Assert.Equal(read ? AgentFixture.SysContact : "", ((CredentialTestAsyncResult)handle).sysContact);
+            Assert.Equal(AgentFixture.SysContact, AgentFixture.Walk("1.3.6.1.2.1.1.4")["1.3.6.1.2.1.1.4.0"]);
         }
 
         [Fact]
-        public void CancelledCredentialTestEndsTheWait()
+        public void CancelledOrMissingCredentialTestEndsTheWait()
         {
             Settings.SNMPTimeout = 5000;
             var tester = new SNMPCredentialTester();
-            var handle = (CredentialTestAsyncResult)tester.BeginCredentialTest(Host.ValidateHostInfo("127.0.0.1"), Credential("wrong", null), null, null);
+            Assert.Null(tester.BeginCredentialTest(Host.ValidateHostInfo("127.0.0.1"), null, null, null));
+            var handle = (CredentialTestAsyncResult)tester.BeginCredentialTest(Host.ValidateHostInfo("127.0.0.1"), Credential("wrong", null, null), null, null);
             var watch = Stopwatch.StartNew();
 
             handle.CallResult = new CredentialTestResult() { ResultType = CredentialTestResultType.Cancelled };
