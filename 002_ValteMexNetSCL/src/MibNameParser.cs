@@ -145,10 +145,11 @@ namespace ValteMex.Net.SCL
         }
 
         /// <summary>
-        /// Group 2 is the optional MIB name, group 4 the table, group 6 the comma-separated column
-        /// list; whitespace in the pattern is ignored, so literal spaces are written as \s.
+        /// Group 2 is the optional MIB name (followed by "::", ":" or "."), group 4 the table, group 6
+        /// the comma-separated column list; whitespace in the pattern is ignored, so literal spaces
+        /// are written as \s.
         /// </summary>
-        private static Regex _regexTableColumns = new Regex(@"^ \s* (([\w-]+)(:))? ([\w-]+) \s* ([[] \s* ([\w-]+(, \s* [\w-]+)*) \s* []])? \s* $", RegexOptions.Compiled | RegexOptions.IgnorePatternWhitespace);
+        private static Regex _regexTableColumns = new Regex(@"^ \s* (([\w-]+)(::|:|\.))? ([\w-]+) \s* ([[] \s* ([\w-]+(, \s* [\w-]+)*) \s* []])? \s* $", RegexOptions.Compiled | RegexOptions.IgnorePatternWhitespace);
         /// <summary>
         /// Group 1 is the dotted OID, group 4 the numeric column list; the same pattern also
         /// decides IsOidOnly, so "1.3.6[2]" counts as OID-only.

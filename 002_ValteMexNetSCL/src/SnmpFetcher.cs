@@ -295,7 +295,7 @@ namespace ValteMex.Net.SCL {
 				}
 				else {
 					var oid = string.Empty;
-					if (!_dal.TryFindOID(trimmed, out oid)) {
+					if (!_parser.TryParseScalarName(trimmed, out oid)) {
 						// The first name that cannot be resolved ends the call with
 						// MIBNameNotFound, and no request is sent.
 						handler(null, userObject, SnmpErrorCode.MIBNameNotFound);
@@ -430,30 +430,32 @@ namespace ValteMex.Net.SCL {
 			}
 
 
-			// Runs even when no column requests exist, so the columns list may be empty here.
-			var columnQuery = new ColumnQuery(columns, context);
-			columnQuery.ForceGetNext = _forceGetNext;
-
+			// Column requests, when there are any, are fetched first in one query.
 			SnmpErrorCode code;
-			List<OidValue> allValues;
-			using (var evt = new ManualResetEvent(false)) {
-				EventHandler eh = (o, e) =>
-				{
-					evt.Set();
-				};
+			var allValues = new List<OidValue>();
+			if (columns.Count > 0) {
+				var columnQuery = new ColumnQuery(columns, context);
+				columnQuery.ForceGetNext = _forceGetNext;
 
-				columnQuery.Finished += eh;
-				columnQuery.BeginGetData();
+				using (var evt = new ManualResetEvent(false)) {
+					EventHandler eh = (o, e) =>
+					{
+						evt.Set();
+					};
 
-				evt.WaitOne();
+					columnQuery.Finished += eh;
+					columnQuery.BeginGetData();
 
-				allValues = columnQuery.Values;
-				code = columnQuery.ReturnCode;
-			}
+					evt.WaitOne();
+
+					allValues = columnQuery.Values;
+					code = columnQuery.ReturnCode;
+				}
 
 
-			if (code != SnmpErrorCode.Success) {
-				throw new SnmpException(code);
+				if (code != SnmpErrorCode.Success) {
+					throw new SnmpException(code);
+				}
 			}
 
 			// Whole tables are fetched one after another and their values are appended after the
@@ -610,12 +612,14 @@ namespace ValteMex.Net.SCL {
 		#region Parameter checking
 		/// <summary>
 		/// The parameter name given to ArgumentNullException is "Context", which does not match the
-		/// parameter's actual name.
+		/// parameter's actual name. A context that lacks its v3 credentials or its community throws
+		/// InvalidOperationException before anything is sent.
 		/// </summary>
 		void CheckNullContext(SnmpContext context) {
 			if (context == null) {
 				throw new ArgumentNullException("Context", "SnmpContext object must not be null.");
 			}
+			context.CheckQueryReadiness();
 		}
 
 		void CheckNullIdentifier(string identifier) {

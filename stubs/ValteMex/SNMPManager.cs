@@ -121,7 +121,19 @@ namespace ValteMex.Net.SNMP
             if (response.ErrorNumber == 0)
             {
                 string output, error;
-                int exitCode = RunTool(request, query, out output, out error);
+                int exitCode;
+                try
+                {
+                    exitCode = RunTool(request, query, out output, out error);
+                }
+                catch (Exception e)
+                {
+                    // A request that cannot be run, such as one with no address, fails like one
+                    // the tool cannot generate, through the reply.
+                    output = string.Empty;
+                    error = "Error generating request: " + e.Message;
+                    exitCode = 1;
+                }
                 if (query.Cancelled)
                 {
                     return;

@@ -35,13 +35,13 @@ namespace Tests.Library
         public void GetMultipleReadsScalarsByMibNameAndNamesNumericOnes()
         {
             var walk = AgentFixture.Walk("1.3.6.1.2.1.1");
-            DataTable table = Ok((h, u) => _fetcher.BeginGetMultiple(new[] { "sysName", "sysContact", "1.3.6.1.2.1.1.6.0" }, AgentFixture.V2c(), true, h, u));
+            DataTable table = Ok((h, u) => _fetcher.BeginGetMultiple(new[] { "SNMPv2-MIB:sysName", "sysContact", "1.3.6.1.2.1.1.6.0" }, AgentFixture.V2c(), true, h, u));
 
             DataRow row = Assert.Single(table.Rows.Cast<DataRow>());
-            Assert.Equal(walk["1.3.6.1.2.1.1.5.0"], row["sysName"]);
+            Assert.Equal(walk["1.3.6.1.2.1.1.5.0"], row["SNMPv2-MIB:sysName"]);
             Assert.Equal(walk["1.3.6.1.2.1.1.4.0"], row["sysContact"]);
             Assert.Equal(walk["1.3.6.1.2.1.1.6.0"], row["sysLocation"]);
-            Assert.Equal(new[] { "sysName", "sysContact", "sysLocation" }, MibNames(table));
+            Assert.Equal(new[] { "SNMPv2-MIB:sysName", "sysContact", "sysLocation" }, MibNames(table));
         }
 
         [Fact]
@@ -76,8 +76,10 @@ namespace Tests.Library
             var walk = AgentFixture.Walk(IfDescr);
             DataTable named = Ok((h, u) => _fetcher.BeginGetTable("ifTable[ifDescr, ifInOctets]", AgentFixture.V2c(), true, h, u));
             DataTable numbered = _fetcher.GetTable("1.3.6.1.2.1.2.2[2,10]", AgentFixture.V2c(), false);
+            var withMib = new[] { "IF-MIB::ifTable[ifDescr, ifInOctets]", "IF-MIB:ifTable[ifDescr, ifInOctets]", "IF-MIB.ifTable[ifDescr, ifInOctets]" }
+                .Select(name => _fetcher.GetTable(name, AgentFixture.V2c(), false));
 
-            foreach (DataTable table in new[] { named, numbered })
+            foreach (DataTable table in new[] { named, numbered }.Concat(withMib))
             {
                 Assert.Equal(new[] { "Index", IfDescr, IfDescr + "_hex", IfInOctets }, table.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
                 Assert.Equal(walk.Values, table.Rows.Cast<DataRow>().Select(r => r[IfDescr]));
@@ -136,6 +138,16 @@ namespace Tests.Library
                 Assert.IsType<ulong>(row[IfHCInOctets]);
             }
             Assert.Equal(new[] { "ifDescr", "ifInOctets", "ifName", "ifHCInOctets" }, MibNames(table));
+
+            var walk = AgentFixture.Walk(IfTable).Concat(AgentFixture.Walk("1.3.6.1.2.1.31.1.1")).ToDictionary(c => c.Key, c => c.Value);
+            DataTable whole = _fetcher.GetTableJoin(AgentFixture.V2c(), false, "ifTable", "ifXTable");
+            Assert.Equal(descr.Count, whole.Rows.Count);
+            Assert.Equal(walk.Keys.Select(k => k.Substring(0, k.LastIndexOf('.'))).Distinct(), Columns(whole));
+            foreach (DataRow row in whole.Rows)
+            {
+                Assert.Equal(walk[IfDescr + "." + row["Index"]], row[IfDescr]);
+                Assert.Equal(walk[IfName + "." + row["Index"]], row[IfName]);
+            }
         }
 
         [Fact]
@@ -184,6 +196,10 @@ namespace Tests.Library
             var badPassword = V3(new V3Credentials("authOnlyUser", "", SNMPAuth.SHA1, "wrongPass123", false, SNMPPriv.None, "", false));
             Assert.Equal(SnmpErrorCode.AuthenticationFailure, Assert.Throws<SnmpException>(() => _fetcher.GetRow("ifTable[ifDescr]", "1", badPassword, false)).ErrorCode);
             Assert.Equal(SnmpErrorCode.AuthenticationFailure, Begin((h, u) => _fetcher.BeginGetMultiple(new[] { "sysName" }, badPassword, false, h, u)).Item2);
+
+            // A context missing its v3 credentials or its community is refused before sending.
+            Assert.Throws<InvalidOperationException>(() => _fetcher.GetTable("ifTable", V3(null), false));
+            Assert.Throws<InvalidOperationException>(() => _fetcher.BeginGetMultiple(new[] { "sysName" }, AgentFixture.V2c(""), false, (t, u, c) => { }, null));
         }
 
         static SnmpContext V3(V3Credentials credentials)
