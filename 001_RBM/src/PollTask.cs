@@ -325,14 +325,14 @@ namespace RBM
             if (ok)
             {
                 // A smaller new value is treated as a counter wrap. Example: with 32-bit counters,
-                // old 4294967290 and new 10 give 4294967295 - 4294967290 + 10 = 15.
+                // old 4294967290 and new 10 give 4294967295 - 4294967290 + 10 + 1 = 16.
                 if (newOctets >= oldOctets)
                 {
                     delta = (newOctets - oldOctets);
                 }
                 else
                 {
-                    delta = maxValue - oldOctets + newOctets;
+                    delta = maxValue - oldOctets + newOctets + 1;
                 }
             }
             

@@ -29,7 +29,7 @@ namespace Tests.Rbm
         }
 
         [Fact]
-        public void TwoPollsGiveTheTrafficSentBetweenThem()
+        public void TwoPollsGiveTheTrafficSentBetweenThemAndAcrossACounterWrap()
         {
             using (var polled = new AutoResetEvent(false))
             using (var receiver = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
@@ -48,10 +48,18 @@ namespace Tests.Rbm
                     sender.Send(new byte[1000], 1000, (IPEndPoint)receiver.Client.LocalEndPoint);
                 }
                 Assert.True(polled.WaitOne(8000));
+                PollResult lo = task.BandwidthData[1];
+
+                // The 32-bit counter stood just below its top at this poll, so at the next it has wrapped.
+                string inOctets = "1.3.6.1.2.1.2.2.1.10." + other;
+                task._newData.Rows[0][inOctets] = 4294967290u;
+                Assert.True(polled.WaitOne(8000));
                 manager.Stop();
                 manager.CancelAll();
 
-                PollResult lo = task.BandwidthData[1];
+                PollResult wrapped = task.BandwidthData[other];
+                uint now = (uint)task._newData.Rows[0][inOctets];
+                Assert.InRange(wrapped.TrafficIn * wrapped.TimeDelta / 8000, now + 5.5, now + 6.01);
                 Assert.True(lo.IsTrafficInValid && lo.IsTrafficOutValid && lo.IsStatusOK);
                 Assert.True(lo.TrafficIn * lo.TimeDelta / 8000 >= sent, lo.TrafficIn + " bps over " + lo.TimeDelta + " ms");
                 Assert.True(lo.TrafficOut * lo.TimeDelta / 8000 >= sent);
