@@ -1,7 +1,7 @@
 // Stand-in for the query manager of the maker's SNMP engine ValteMex.Net.SNMP, which cannot be had
 // here. It hands the protocol work to Debian net-snmp's command-line tools (package "snmp"):
-// snmpget, snmpgetnext, snmpbulkget and snmpset, run on a worker thread, and maps their output and errors
-// to the engine's reply and error numbers.
+// snmpget, snmpgetnext, snmpbulkget and snmpset, run on a worker thread, and maps their output and
+// errors to the engine's reply and error numbers.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
