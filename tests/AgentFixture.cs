@@ -54,11 +54,12 @@ namespace Tests
         }
 
         /// <summary>
-        /// What snmpwalk reads from the agent under the OID: OID (no leading dot) to value text.
+        /// What snmpwalk reads from the agent under the OID, with any extra output options (such as
+        /// -Ox for hex): OID (no leading dot) to value text.
         /// </summary>
-        public static Dictionary<string, string> Walk(string oid)
+        public static Dictionary<string, string> Walk(string oid, string options = "")
         {
-            return Tool("snmpwalk", "-c public -On -Oqt 127.0.0.1 " + oid).Split('\n').Where(l => l.StartsWith("."))
+            return Tool("snmpwalk", "-c public -On -Oqt " + options + " 127.0.0.1 " + oid).Split('\n').Where(l => l.StartsWith("."))
                 .ToDictionary(l => l.Substring(1, l.IndexOf(' ') - 1), l => l.Substring(l.IndexOf(' ') + 1).Trim('"'));
         }
 

@@ -1392,7 +1392,7 @@ namespace RBM
 
             // If the device only answered SNMPv1, the assigned credential is switched to version 1
             // so discovery and polling use v1.
-            if (result.ResultType == CredentialTestResultType.PassedV1)
+            if (result.ResultType == CredentialTestResultType.PassedV1 || result.ResultType == CredentialTestResultType.PassedV1FailedRW)
             {
                 _host.SnmpCredentialInfo.AssignedCredential.Version = 1;
             }

@@ -55,6 +55,7 @@ namespace Tests.Library
         public void GetTableReadsTheWholeIfTable()
         {
             var walk = AgentFixture.Walk(IfTable);
+            var addresses = AgentFixture.Walk(IfTable + ".1.6", "-Ox");
             DataTable table = _fetcher.GetTable("ifTable", AgentFixture.V2c(), false);
 
             Assert.Equal("Index", table.PrimaryKey.Single().ColumnName);
@@ -65,7 +66,7 @@ namespace Tests.Library
                 string i = "." + row["Index"];
                 Assert.Equal(walk[IfDescr + i], row[IfDescr]);
                 Assert.Equal(int.Parse(walk[IfTable + ".1.4" + i]), row[IfTable + ".1.4"]);
-                Assert.Equal(walk[IfTable + ".1.6" + i].Replace(" ", ""), row[IfTable + ".1.6_hex"]);
+                Assert.Equal(addresses[IfTable + ".1.6" + i].Replace(" ", ""), row[IfTable + ".1.6_hex"]);
                 Assert.IsType<uint>(row[IfInOctets]);
             }
         }
