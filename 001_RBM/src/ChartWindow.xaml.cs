@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -147,14 +148,23 @@ namespace RBM
 
         private void LoadSettings()
         {
-            // -1 marks an unset threshold; the text box is then left untouched.
+            // -1 marks an unset threshold; the text box is then emptied, so a cancelled edit does
+            // not stay.
             if (PollTaskInfo.Warning != -1)
             {
                 Warning = PollTaskInfo.Warning.ToString();
             }
+            else
+            {
+                Warning = null;
+            }
             if (PollTaskInfo.Critical != -1)
             {
                 Critical = PollTaskInfo.Critical.ToString();
+            }
+            else
+            {
+                Critical = null;
             }
             if (PollTaskInfo.LimitType == "Time")
             {
@@ -317,8 +327,9 @@ namespace RBM
             // with Background priority to change the properties of the charting control
             Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    // Skips the tick when no data has been gathered yet for this interface index.
-                    if (Task.BandwidthData.ContainsKey(PollTaskInfo.PI_Interface.Index))
+                    // Skips the tick when the window has been disposed since it was queued, or when
+                    // no data has been gathered yet for this interface index.
+                    if (!_disposed && Task.BandwidthData.ContainsKey(PollTaskInfo.PI_Interface.Index))
                     {
                         CheckTooltipParent();
 
@@ -545,7 +556,7 @@ namespace RBM
 
         public string GetLocation()
         {
-            return string.Format("{0},{1},{2},{3}", this.Left, this.Top, this.Width, this.Height);
+            return string.Format(CultureInfo.InvariantCulture, "{0},{1},{2},{3}", this.Left, this.Top, this.Width, this.Height);
         }
 
         public void SetLocation(string location)
@@ -557,10 +568,10 @@ namespace RBM
                 string[] xywh = location.Split(new char[] { ',' });
                 if (xywh.Length == 4)
                 {
-                    this.Left = int.Parse(xywh[0]);
-                    this.Top = int.Parse(xywh[1]);
-                    this.Width = int.Parse(xywh[2]);
-                    this.Height = int.Parse(xywh[3]);
+                    this.Left = double.Parse(xywh[0], CultureInfo.InvariantCulture);
+                    this.Top = double.Parse(xywh[1], CultureInfo.InvariantCulture);
+                    this.Width = double.Parse(xywh[2], CultureInfo.InvariantCulture);
+                    this.Height = double.Parse(xywh[3], CultureInfo.InvariantCulture);
                 }
             }
             catch

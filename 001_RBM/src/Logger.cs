@@ -76,7 +76,7 @@ namespace RBM
             }
             catch(Exception e)
             {
-                Log.Debug("Error occured during changing logging level." + e.Message);
+                Log.Error("Error occured during changing logging level." + e.Message);
             }
         }
 

@@ -1609,9 +1609,9 @@ namespace RBM
             {
                 if (cbSNMPVersion.SelectedIndex == 1 && cbSNMPV3Creds.SelectedIndex == 0)
                 {
-                    // This name check is exact and case-sensitive. DiscoverInterfaces adds a
-                    // credential only if no case-insensitive match exists.
-                    var nm = (from _cp in this.CredentialPool.Credentials where _cp.Name == SNMPV3CredentialInfo.WizardInstance.Name.Trim() select _cp.Name).ToList();
+                    // This name check ignores case, as DiscoverInterfaces does when it adds the
+                    // credential to the pool.
+                    var nm = (from _cp in this.CredentialPool.Credentials where _cp.Name.ToLower() == SNMPV3CredentialInfo.WizardInstance.Name.Trim().ToLower() select _cp.Name).ToList();
                     if (nm.Any())
                     {
                         MessageBox.Show("Credential with the same name already exists.", "Real-Time Bandwidth Monitor", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -1729,7 +1729,7 @@ namespace RBM
                         ChartWindow chartWindow = LaunchGraph(_host, CreatePollTaskInfo(_host, pInterface), true);
                         newWindows.Add(chartWindow);
 
-                        wnd.SetText(string.Format("Launching monitors ( {0} of {1})", number++, _pInterfaces.Count));
+                        wnd.SetText(string.Format("Launching monitors ( {0} of {1})", ++number, _pInterfaces.Count));
                     }));
 
                     // This pause between charts lets the dispatcher draw the progress text and
@@ -2217,6 +2217,7 @@ namespace RBM
 
             return !(Validation.GetHasError(txtAddress) || Validation.GetHasError(txtCommunity) || 
                 Validation.GetHasError(cbSNMPV3Creds) ||
+                Validation.GetHasError(txtCredentialNameW) ||
                 Validation.GetHasError(txtSNMPUserNameW) ||
                 Validation.GetHasError(pbSNMPAuthenticationPasswordW) ||
                 Validation.GetHasError(pbSNMPEncryptionPasswordW));
@@ -2240,22 +2241,22 @@ namespace RBM
         }
 
         /// <summary>
-        /// This is called by PollTaskManager, possibly off the UI thread. Charts are updated
-        /// directly here, but the tray icon is marshalled to the dispatcher because the NotifyIcon
-        /// belongs to the UI thread.
+        /// This is called by PollTaskManager, possibly off the UI thread. The charts and the tray
+        /// icon are updated through the dispatcher, because the chart list is changed and the
+        /// NotifyIcon is owned on the UI thread.
         /// </summary>
         void OnDataReady(PollTask task)
         {
-            foreach (ChartWindow window in ChartWindows)
-            {
-                if (task == window.Task)
-                {
-                    window.UpdateStats();
-                }
-            }
-
             Dispatcher.BeginInvoke(new Action(() =>
                 {
+                    foreach (ChartWindow window in ChartWindows)
+                    {
+                        if (task == window.Task)
+                        {
+                            window.UpdateStats();
+                        }
+                    }
+
                     UpdateGlobalStatus();
                 }), System.Windows.Threading.DispatcherPriority.Normal);
         }
@@ -2956,7 +2957,7 @@ namespace RBM
                             Host h = info.PI_Interface.Host;
 
                             LaunchGraph(h, info, true);
-                            wnd.SetText(string.Format("Launching monitors ( {0} of {1})", number++, allTasks.Count));
+                            wnd.SetText(string.Format("Launching monitors ( {0} of {1})", ++number, allTasks.Count));
                         }),System.Windows.Threading.DispatcherPriority.ContextIdle);
                         Thread.Sleep(100);
                     }

@@ -113,16 +113,16 @@ namespace RBM
                     msg = sr.ReadLine();
                 }
                 OnMessageReceived(msg);
-
-                // Re-arm only after the handler returns; the pipe allows one instance, so a second
-                // sender waits or times out until the next server stream exists. If any step above
-                // throws, listening stops for good.
-                BeginWaitForConnection();
             }
             catch (Exception e)
             {
                 Log.Error("Error processing named pipe message. {0}", e);
             }
+
+            // Re-arm only after the handler returns, or after a failed read or handler; the pipe
+            // allows one instance, so a second sender waits or times out until the next server
+            // stream exists.
+            BeginWaitForConnection();
 
         }
 

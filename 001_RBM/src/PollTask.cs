@@ -271,7 +271,7 @@ namespace RBM
                 if (result.IsStatusOK && result.IsTrafficInValid && result.IsTrafficOutValid &&
                     result.TrafficIn == 0 && result.TrafficOut == 0 &&
                     GetRawValue(_newData, string.Format("{0}.{1}", trafficInOID, index)) != 0 &&
-                    GetRawValue(_oldData, string.Format("{0}.{1}", trafficOutOID, index)) != 0)
+                    GetRawValue(_newData, string.Format("{0}.{1}", trafficOutOID, index)) != 0)
                 {
                     result.IsDelayed = true;
                 }
@@ -359,6 +359,7 @@ namespace RBM
                     value = row.Rows[0][OID].ToString();
                 }
                 Int32.TryParse(value, out inStatus);
+                value = string.Empty;
                 if (row.Columns.Contains(OID2))
                 {
                     value = row.Rows[0][OID2].ToString();

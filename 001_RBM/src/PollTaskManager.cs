@@ -43,6 +43,10 @@ namespace RBM
         private readonly Object _syncObj = new Object();
         private Byte _groupLimit;
         private bool _isRunning;
+        /// <summary>
+        /// Counts the starts; a listener leaves its loop once a later start has replaced it.
+        /// </summary>
+        private int _generation;
 
         #region Public Methods
 
@@ -56,17 +60,23 @@ namespace RBM
 
         public Boolean IsInterfaceMonitored(PI_Interface pInterface, Host host)
         {
-            var tasks = from t in _listTasks
-                        where t.Host.IPAddress.Equals(host.IPAddress) && t.ContainsInterface(pInterface)
-                        select t;
-            return tasks.Any();
+            lock (_syncObj)
+            {
+                var tasks = from t in _listTasks
+                            where !t.IsCanceled && t.Host.IPAddress.Equals(host.IPAddress) && t.ContainsInterface(pInterface)
+                            select t;
+                return tasks.Any();
+            }
         }
 
+        /// <summary>
+        /// A copy taken under the same lock as every change to the list.
+        /// </summary>
         public List<PollTask> Tasks
         {
             get
             {
-                lock (_listTasks)
+                lock (_syncObj)
                 {
                     return new List<PollTask>(_listTasks);
                 }
@@ -79,9 +89,10 @@ namespace RBM
         }
 
         /// <summary>
-        /// Interfaces join an existing task for the same IP and equal credential, choosing the one
-        /// with the fewest interfaces below _groupLimit. Only when every such task is full, or none
-        /// exists, is a new task made. Returns the task the interfaces were placed in.
+        /// Interfaces join an existing, not canceled task for the same IP and equal credential,
+        /// choosing the one with the fewest interfaces below _groupLimit. Only when every such
+        /// task is full, or none exists, is a new task made. Returns the task the interfaces were
+        /// placed in.
         /// </summary>
         public PollTask CreateTaskForInterfaces(List<PI_Interface> pInterfaces, Host host, Boolean execute)
         {
@@ -90,7 +101,7 @@ namespace RBM
             {
                 var ip = host.IPAddress.ToString();
                 var selectTasks = from t in _listTasks
-                                  where (t.Host.IPAddress.ToString() == ip) &&
+                                  where !t.IsCanceled && (t.Host.IPAddress.ToString() == ip) &&
                                   SNMPCredentialInfo.AreEqual(t.Host.SnmpCredentialInfo.AssignedCredential, host.SnmpCredentialInfo.AssignedCredential)
                                   select t;
 
@@ -173,7 +184,7 @@ namespace RBM
         /// </summary>
         public void CancelAll()
         {
-            lock (_listTasks)
+            lock (_syncObj)
             {
                 // Set all tasks in IsCanceled state, so they will not be polled again.
                 foreach (PollTask task in _listTasks)
@@ -185,22 +196,28 @@ namespace RBM
 
         internal void ExecutePendingTasks()
         {
-            foreach (var t in _pendingTasks)
+            lock (_syncObj)
             {
-                AddTaskToQueue(t);
+                foreach (var t in _pendingTasks)
+                {
+                    AddTaskToQueue(t);
+                }
+                _pendingTasks.Clear();
             }
-            _pendingTasks.Clear();
         }
 
         internal void ClearPendingTasks()
         {
-            _listTasks.RemoveAll(_pendingTasks.Contains);
-            _pendingTasks.Clear();
+            lock (_syncObj)
+            {
+                _listTasks.RemoveAll(_pendingTasks.Contains);
+                _pendingTasks.Clear();
+            }
         }
 
         /// <summary>
-        /// Each listener loops while _isRunning, so the counts given to the constructor fix how
-        /// many polls and stat updates can run at once.
+        /// Each listener loops while _isRunning and its start is the latest, so the counts given
+        /// to the constructor fix how many polls and stat updates can run at once.
         /// </summary>
         public void Start()
         {
@@ -208,16 +225,19 @@ namespace RBM
             {
                 Stop();
             }
+            // The generation changes first, so a listener that sees the manager running again
+            // also sees that it has been replaced.
+            _generation++;
             _isRunning = true;
 
             for (int i = 0; i < _maxTasksThreads; i++)
             {
-                ThreadPool.QueueUserWorkItem(TasksQueueListener);
+                ThreadPool.QueueUserWorkItem(TasksQueueListener, _generation);
             }
 
             for (int i = 0; i < _maxResponsesThreads; i++)
             {
-                ThreadPool.QueueUserWorkItem(ResponsesQueueListener);
+                ThreadPool.QueueUserWorkItem(ResponsesQueueListener, _generation);
             }
         }
 
@@ -273,26 +293,20 @@ namespace RBM
 
         private void TasksQueueListener(Object obj)
         {
-            while (_isRunning)
+            while (_isRunning && (int)obj == _generation)
             {
                 PollTask task = null;
                 int sleepTime;
-                lock (_tasksQueue)
+                // The queue is read under the wait lock, so a task queued and pulsed (or a Stop)
+                // after this check wakes the wait below instead of being missed.
+                lock (_tasksQueueSyncObject)
                 {
-                    task = GetTaskFromQueue(out sleepTime);
-                }
-                
-                if (task != null)
-                {
-                    // Start polling of task
-                    if (!task.IsCanceled)
+                    lock (_tasksQueue)
                     {
-                        task.Execute();
+                        task = GetTaskFromQueue(out sleepTime);
                     }
-                }
-                else
-                {
-                    lock (_tasksQueueSyncObject)
+
+                    if (task == null && _isRunning && (int)obj == _generation)
                     {
                         // -1 means the queue was empty: wait until something is enqueued.
                         // Otherwise, sleep until the earliest task is due.
@@ -304,6 +318,15 @@ namespace RBM
                         {
                             Monitor.Wait(_tasksQueueSyncObject, sleepTime);
                         }
+                    }
+                }
+                
+                if (task != null)
+                {
+                    // Start polling of task
+                    if (!task.IsCanceled)
+                    {
+                        task.Execute();
                     }
                 }
             }
@@ -340,14 +363,23 @@ namespace RBM
 
         private void ResponsesQueueListener(Object obj)
         {
-            while (_isRunning)
+            while (_isRunning && (int)obj == _generation)
             {
                 PollTask task = null;
-                lock (_responsesQueue)
+                // As in TasksQueueListener, the check and the wait share the wait lock.
+                lock (_responsesQueueSyncObject)
                 {
-                    if (_responsesQueue.Count > 0)
+                    lock (_responsesQueue)
                     {
-                        task = _responsesQueue.Dequeue();
+                        if (_responsesQueue.Count > 0)
+                        {
+                            task = _responsesQueue.Dequeue();
+                        }
+                    }
+
+                    if (task == null && _isRunning && (int)obj == _generation)
+                    {
+                        Monitor.Wait(_responsesQueueSyncObject);
                     }
                 }
                 if (task != null)
@@ -366,13 +398,6 @@ namespace RBM
                         
                         // Task should be executed again
                         AddTaskToQueue(task);
-                    }
-                }
-                else
-                {
-                    lock (_responsesQueueSyncObject)
-                    {
-                        Monitor.Wait(_responsesQueueSyncObject);
                     }
                 }
             }
@@ -395,9 +420,12 @@ namespace RBM
         /// </summary>
         internal void UpdateSettings()
         {
-            foreach (var t in _listTasks)
+            lock (_syncObj)
             {
-                t.UpdateSettings();
+                foreach (var t in _listTasks)
+                {
+                    t.UpdateSettings();
+                }
             }
         }
     }

@@ -219,10 +219,10 @@ namespace RBM
 						break;
 				}
 			}
-			foreach(XmlElement el in element.ChildNodes) {
+			foreach(XmlNode el in element.ChildNodes) {
 				if(el.Name == "V3Credential") {
 					this._v3Creds = new CV3SessionHandle();
-					XmlHelper.GetV3Credential(el, this._v3Creds);
+					XmlHelper.GetV3Credential((XmlElement)el, this._v3Creds);
 					break;
 				}
 			}

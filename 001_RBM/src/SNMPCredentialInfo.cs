@@ -49,9 +49,9 @@ namespace RBM
 			// same listeners as the source.
 			SNMPCredentialInfo snmpCloneInfo = (SNMPCredentialInfo)MemberwiseClone();
 
-			// The credential is replaced through the property, so this can raise
-			// AssignedCredential on those shared listeners.
-			if (this.AssignedCredential != null) snmpCloneInfo.AssignedCredential = (SNMPCredential)AssignedCredential.Clone();
+			// The credential's clone keeps its ID and so Equals it; the property would skip it, so
+			// the field is set and the copy gets a credential object of its own.
+			if (this.AssignedCredential != null) snmpCloneInfo._assignedCredential = (SNMPCredential)AssignedCredential.Clone();
 			return snmpCloneInfo;
 		}
 

@@ -84,9 +84,9 @@ namespace ValteMex.Net.SCL {
 		public static bool TryExtractIndex(string oid, out string index, params string[] tableOids) {
 			index = String.Empty;
 			foreach (var tableOid in tableOids) {
-				// Prefix match on the text: table 1.3.1 also matches 1.3.10.x. The first table in
-				// the array that matches wins.
-				if (oid.StartsWith(tableOid)) {
+				// The table OID must be followed by a dot, so table 1.3.1 does not match 1.3.10.x.
+				// The first table in the array that matches wins.
+				if (oid.StartsWith(tableOid + ".")) {
 					index = ExtractIndex(tableOid, oid);
 					return true;
 				}
@@ -104,7 +104,7 @@ namespace ValteMex.Net.SCL {
 		public static bool TryExtractColumnOid(string oid, out string columnOid, params string[] tableOids) {
 			columnOid = String.Empty;
 			foreach (var tableOid in tableOids) {
-				if (oid.StartsWith(tableOid)) {
+				if (oid.StartsWith(tableOid + ".")) {
 					columnOid = ExtractColumnOid(tableOid, oid);
 					return true;
 				}

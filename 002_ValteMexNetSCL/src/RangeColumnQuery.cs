@@ -13,7 +13,7 @@ namespace ValteMex.Net.SCL
     /// </summary>
     internal class RangeColumnQuery : ISnmpQuery
     {
-        private static readonly Log myLog = new Log(typeof(ColumnQuery));
+        private static readonly Log myLog = new Log(typeof(RangeColumnQuery));
 
         private int _maxIndex = -1;
         private readonly SnmpContext _context;

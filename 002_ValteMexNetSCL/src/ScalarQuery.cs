@@ -68,8 +68,12 @@ namespace ValteMex.Net.SCL {
 				Finished(this, EventArgs.Empty);
 			}
 			catch (Exception ex) {
-				ReturnCode = SnmpErrorCode.UnknownError;
-				Finished(this, EventArgs.Empty);
+				// Values is set just before Finished is raised, so an exception from a Finished
+				// handler is only logged and Finished is not raised a second time.
+				if (Values == null) {
+					ReturnCode = SnmpErrorCode.UnknownError;
+					Finished(this, EventArgs.Empty);
+				}
 				myLog.Debug(ex);
 			}
 		}

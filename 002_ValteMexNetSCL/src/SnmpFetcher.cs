@@ -565,10 +565,14 @@ namespace ValteMex.Net.SCL {
 
 			// Use a range query over the requested columns
 			ISnmpQuery query = null;
-			// The range query is only built for column identifiers. A plain table name leaves
-			// query null.
+			// The range query is only built for column identifiers. A plain table name names no
+			// column to start from and is reported through the handler.
 			if (columnOids.Count > 0) {
 				query = new RangeColumnQuery(columnOids, offset, context) { ForceGetNext = _forceGetNext };
+			}
+			else {
+				handler(null, userObject, SnmpErrorCode.ElementNameNotFound);
+				return;
 			}
 
 			// Attach the event and start the query process

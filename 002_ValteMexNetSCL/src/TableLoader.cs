@@ -242,7 +242,7 @@ namespace ValteMex.Net.SCL
             {
                 foreach (string tableOid in tableOids)
                 {
-                    if (val.Oid.StartsWith(tableOid))
+                    if (val.Oid.StartsWith(tableOid + "."))
                     {
                         string columnOid = OidHelper.ExtractColumnOid(tableOid, val.Oid);
                         // The first value wins, so later values of another type are still
@@ -265,7 +265,7 @@ namespace ValteMex.Net.SCL
             {
                 foreach (string tableOid in tableOids)
                 {
-                    if (val.Oid.StartsWith(tableOid))
+                    if (val.Oid.StartsWith(tableOid + "."))
                     {
                         string columnOid = OidHelper.ExtractColumnOid(tableOid, val.Oid);
                         // Keyed by the full value OID so LoadDataTable can find each value's

@@ -71,6 +71,7 @@ namespace ValteMex.Net.SCL
 
         private void GetDataCallback(List<OidValue> vals, SnmpErrorCode code)
         {
+            bool raised = false;
             try
             {
                 // Check for error during query
@@ -87,6 +88,7 @@ namespace ValteMex.Net.SCL
                         }
                     }
                     ReturnCode = code;
+                    raised = true;
                     finished(this, EventArgs.Empty);
                     return;
                 }
@@ -96,6 +98,7 @@ namespace ValteMex.Net.SCL
                 // Check to see if the OIDs are no longer in range
                 if (vals.Count == 0 || SnmpUtils.ExtractChildren(vals, Values, _oid))
                 {
+                    raised = true;
                     finished(this, EventArgs.Empty);
                     return;
                 }
@@ -108,8 +111,12 @@ namespace ValteMex.Net.SCL
             }
             catch (Exception ex)
             {
-                ReturnCode = SnmpErrorCode.UnknownError;
-                finished(this, EventArgs.Empty);
+                // An exception from a Finished handler is only logged; Finished is raised once.
+                if (!raised)
+                {
+                    ReturnCode = SnmpErrorCode.UnknownError;
+                    finished(this, EventArgs.Empty);
+                }
                 myLog.Debug(ex);
             }
         }

@@ -160,6 +160,8 @@ namespace Tests.Library
             Assert.Equal(walk.Keys.Select(k => k.Substring(k.LastIndexOf('.') + 1)).Where(i => int.Parse(i) > 7), Indexes(table));
             Assert.All(table.Rows.Cast<DataRow>(), r => Assert.Equal(walk[SysORTable + ".1.3." + r["Index"]], r[SysORTable + ".1.3"]));
             Assert.Equal(new[] { SysORTable + ".1.2", SysORTable + ".1.3" }, Columns(table));
+            // A plain table name names no column to start from.
+            Assert.Equal(SnmpErrorCode.ElementNameNotFound, Assert.Throws<SnmpException>(() => _fetcher.GetColumnsByRange(SysORTable, 7, AgentFixture.V2c(), false)).ErrorCode);
         }
 
         [Fact]

@@ -74,6 +74,16 @@ namespace Tests.Library
             Assert.True(OidHelper.TryExtractIndex(IfName + ".7", out index, IfTable, "1.3.6.1.2.1.31.1.1"));
             Assert.Equal("7", index);
             Assert.False(OidHelper.TryExtractIndex("1.3.6.1.2.1.1.5.0", out index, IfTable));
+            // A table whose OID is a textual prefix of another's (laTable .10 and mrTable .102).
+            string laTable = "1.3.6.1.4.1.2021.10", mrTable = "1.3.6.1.4.1.2021.102", columnOid;
+            Assert.True(OidHelper.TryExtractIndex(mrTable + ".1.2.5", out index, laTable, mrTable));
+            Assert.Equal("5", index);
+            Assert.True(OidHelper.TryExtractColumnOid(mrTable + ".1.2.5", out columnOid, laTable, mrTable));
+            Assert.Equal(mrTable + ".1.2", columnOid);
+            DataTable joined = new TableLoader().LoadJoinedTable(new List<OidValue> { new OidValue(laTable + ".1.2.5", "Load-1", SNMPValueType.asnString), new OidValue(mrTable + ".1.2.5", "7", SNMPValueType.asnInteger) }, laTable, mrTable);
+            Assert.Equal(new[] { "Index", laTable + ".1.2", laTable + ".1.2_hex", mrTable + ".1.2" }, joined.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
+            DataRow both = Assert.Single(joined.Rows.Cast<DataRow>());
+            Assert.Equal(new object[] { "5", "Load-1", 7 }, new[] { both["Index"], both[laTable + ".1.2"], both[mrTable + ".1.2"] });
             Assert.Equal(new[] { true, false, false, false }, new[] { "1.3.6", ".1.3.6", "1..3", "1.3." }.Select(OidHelper.IsValidOid));
 
             var oids = new List<string> { "1.3.6.1.10", "1.3.6.1.9.1", "1.3.6.1", "1.3.6.1.9" };

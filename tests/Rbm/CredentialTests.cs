@@ -107,6 +107,10 @@ namespace Tests.Rbm
             var host = Host.ValidateHostInfo("127.0.0.1");
             host.SnmpCredentialInfo = new SNMPCredentialInfo(key);
             Assert.Equal(3, host.CreateAndTestSNMPContext(false).SnmpVersion);
+            // A cloned info holds a credential of its own.
+            var copy = (SNMPCredentialInfo)host.SnmpCredentialInfo.Clone();
+            copy.AssignedCredential.Version = 1;
+            Assert.Equal(3, key.Version);
 
             loaded.Remove("withKey");
             Assert.Null(loaded["withKey"]);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Windows.Data;
 using System.Windows.Media.Imaging;
 
@@ -10,18 +11,19 @@ namespace RBM.Controls
     public class ByteArrayToImageConverter : IValueConverter
     {
         /// <summary>
-        /// Shared by all converter instances and keyed by the incoming value's hash code.
+        /// Shared by all converter instances and keyed by the incoming array itself; an entry goes
+        /// when its array is collected.
         /// </summary>
-        private static Dictionary<int, BitmapImage> cache = new Dictionary<int, BitmapImage>();
+        private static ConditionalWeakTable<object, BitmapImage> cache = new ConditionalWeakTable<object, BitmapImage>();
 
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            if (cache.ContainsKey(value.GetHashCode()))
-            {
-                return cache[value.GetHashCode()];
-            }
-
             BitmapImage result = null;
+            // A record without an image shows none.
+            if (value == null || cache.TryGetValue(value, out result))
+            {
+                return result;
+            }
 
             byte[] byteArray = (byte[])value;
             MemoryStream ms = null;
@@ -64,7 +66,7 @@ namespace RBM.Controls
                 result.StreamSource = ms;
                 result.EndInit();
 
-                cache.Add(value.GetHashCode(), result);
+                cache.Add(value, result);
             }               
 
             return result;
