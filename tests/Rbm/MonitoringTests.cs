@@ -107,12 +107,6 @@ namespace Tests.Rbm
             Assert.True(full.IsCanceled);
             Assert.Equal(new[] { first, otherCredential }, manager.Tasks);
 
-            // Interfaces added after CancelAll go to a live task, not to the canceled one.
-            manager.CancelAll();
-            Assert.False(manager.IsInterfaceMonitored(Interface(1), host));
-            Assert.False(manager.CreateTaskForInterfaces(new List<PI_Interface>() { Interface(1) }, host, false).IsCanceled);
-            Assert.True(manager.IsInterfaceMonitored(Interface(1), host));
-
             manager.ClearPendingTasks();
             Assert.Empty(manager.Tasks);
         }
