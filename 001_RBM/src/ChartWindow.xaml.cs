@@ -148,7 +148,7 @@ namespace RBM
 
         private void LoadSettings()
         {
-            // -1 marks an unset threshold; the text box is then emptied, so a cancelled edit does
+            // -1 marks an unset threshold; its text is then emptied, so a cancelled edit does
             // not stay.
             if (PollTaskInfo.Warning != -1)
             {
@@ -506,6 +506,10 @@ namespace RBM
         {
             ClearErrors();
             LoadSettings();
+            // The boxes write to Warning and Critical only on Update, and setting either to the
+            // value it already holds does not reach its box, so both boxes read them back here.
+            txtWarning.GetBindingExpression(TextBox.TextProperty).UpdateTarget();
+            txtCritical.GetBindingExpression(TextBox.TextProperty).UpdateTarget();
             brdGraph.Visibility = Visibility.Visible;
             brdSettings.Visibility = Visibility.Collapsed;
         }
