@@ -111,6 +111,46 @@ namespace Tests.Rbm
             Assert.Empty(manager.Tasks);
         }
 
+        /// <summary>
+        /// The fewest pool threads busy over a tenth of a second: a waiting listener holds one for
+        /// good, the test host's own work only for a moment.
+        /// </summary>
+        static int BusyPoolThreads()
+        {
+            int fewest = int.MaxValue, max, available, ports;
+            ThreadPool.GetMaxThreads(out max, out ports);
+            for (int i = 0; i < 10; i++, Thread.Sleep(10))
+            {
+                ThreadPool.GetAvailableThreads(out available, out ports);
+                fewest = System.Math.Min(fewest, max - available);
+            }
+            return fewest;
+        }
+
+        [Fact]
+        public void AStartReplacesTheListenersAndStopEndsEveryWaitingOne()
+        {
+            int before = BusyPoolThreads();
+            using (var polled = new AutoResetEvent(false))
+            using (var release = new ManualResetEvent(false))
+            {
+                var manager = new PollTaskManager(task => { polled.Set(); release.WaitOne(); }, 2, 2, Settings.GroupingLimit);
+                manager.PollInterval = 60000;
+                manager.Start();
+                manager.CreateTaskForInterfaces(new List<PI_Interface>() { Interface(1) }, Agent("public"));
+
+                // A response listener is still in the first poll's callback when the manager starts again.
+                Assert.True(polled.WaitOne(5000));
+                manager.Start();
+                release.Set();
+                // The pool may take half a second to start a thread; then the new four stay, and no more.
+                Thread.Sleep(2500);
+                Assert.InRange(BusyPoolThreads() - before, 1, 4);
+                manager.Stop();
+                Assert.True(SpinWait.SpinUntil(() => BusyPoolThreads() <= before, 5000), BusyPoolThreads() - before + " listeners left");
+            }
+        }
+
         [Fact]
         public void NormalizeSharesTheRateOverTheDelayedPollsAndCapsIt()
         {
