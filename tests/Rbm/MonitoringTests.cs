@@ -109,6 +109,15 @@ namespace Tests.Rbm
 
             manager.ClearPendingTasks();
             Assert.Empty(manager.Tasks);
+
+            // Tasks come and go on one thread while another cancels them all and copies the list.
+            var changer = new Thread(() => { for (int i = 0; i < 20000; i++) manager.RemoveTasks(new List<PollTask>() { manager.CreateTaskForInterfaces(new List<PI_Interface>() { Interface(1) }, host, false) }); });
+            changer.Start();
+            while (changer.IsAlive)
+            {
+                manager.CancelAll();
+                Assert.DoesNotContain(null, manager.Tasks);
+            }
         }
 
         /// <summary>
