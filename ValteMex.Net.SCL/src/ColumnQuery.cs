@@ -58,7 +58,7 @@ namespace ValteMex.Net.SCL {
 			// v1 sends a plain GetNext with one non-repeater; v2 and later ask for up to 100
 			// repetitions.
 			var nonRepeaters = _context.SnmpVersion < 2 ? 1 : 0;
-			var repeaters = _context.SnmpVersion < 2 ? 0 : 100;
+			var repeaters = _context.SnmpVersion < 2 ? 0 : SnmpUtils.GET_BULK_COUNT;
 			var request = SnmpObjectPool.TranslateRequest(_context, new string[0], _queryType, nonRepeaters, repeaters);
 
 			this._remainingOids = new List<OidValue>(_oids);
@@ -126,7 +126,7 @@ namespace ValteMex.Net.SCL {
 				}
 
 				var nonRepeaters = _context.SnmpVersion < 2 ? 1 : 0;
-				var repeaters = _context.SnmpVersion < 2 ? 0 : 100;
+				var repeaters = _context.SnmpVersion < 2 ? 0 : SnmpUtils.GET_BULK_COUNT;
 				var request = SnmpObjectPool.TranslateRequest(_context, new string[0], _queryType, nonRepeaters, repeaters);
 
 				if (finished) {

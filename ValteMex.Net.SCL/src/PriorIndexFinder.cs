@@ -96,7 +96,7 @@ namespace ValteMex.Net.SCL {
 			// SNMP v1 has no GetBulk, so GetNext is used there, or when the caller forces it.
 			_queryType = Context.SnmpVersion >= 2 && !_forceGetNext ? SNMPQueryType.GetBulk : SNMPQueryType.GetNext;
 			// Asks for up to 100 repetitions per bulk request.
-			var request = SnmpObjectPool.TranslateRequest(Context, new[] { oid }, _queryType, 0, 100);
+			var request = SnmpObjectPool.TranslateRequest(Context, new[] { oid }, _queryType, 0, SnmpUtils.GET_BULK_COUNT);
 			SnmpObjectPool.BeginGetSnmpData(request, FindCallback);
 		}
 

@@ -67,7 +67,7 @@ namespace ValteMex.Net.SCL
                 : SNMPQueryType.GetBulk;
             // Version 1 has no bulk request, so it uses one non-repeater and no repetitions.
             int nonReps = _context.SnmpVersion < 2 ? 1 : 0;
-            int maxReps = _context.SnmpVersion < 2 ? 0 : 100;
+            int maxReps = _context.SnmpVersion < 2 ? 0 : SnmpUtils.GET_BULK_COUNT;
 
             // set up the initial request
             SNMPRequest request = SnmpObjectPool.TranslateRequest(_context, new string[0], _queryType, nonReps, maxReps);
@@ -124,7 +124,7 @@ namespace ValteMex.Net.SCL
                 }
 
                 // Begin query for next column
-                SNMPRequest request = SnmpObjectPool.TranslateRequest(_context, new string[]{}, _queryType, 0, 100);
+                SNMPRequest request = SnmpObjectPool.TranslateRequest(_context, new string[]{}, _queryType, 0, SnmpUtils.GET_BULK_COUNT);
                 request.OIDs.Add(_remainingOids[0].Oid + (_offset > 0 ? "." + _offset : string.Empty));
                 SnmpObjectPool.BeginGetSnmpData(request, GetDataCallback);
             }

@@ -48,7 +48,7 @@ namespace ValteMex.Net.SCL
                 return SnmpErrorCode.Success;
 
             // Checked before the debug log, so this code is never logged.
-            if (UInt32.Parse("31040") == code)
+            if (31040 == code)
             {
                 return SnmpErrorCode.Timeout;
             }

@@ -61,7 +61,7 @@ namespace ValteMex.Net.SCL
                 ? SNMPQueryType.Next
                 : SNMPQueryType.GetBulk;
             int nonReps = _context.SnmpVersion < 2 ? 1 : 0;
-            int maxReps = _context.SnmpVersion < 2 ? 0 : 100;
+            int maxReps = _context.SnmpVersion < 2 ? 0 : SnmpUtils.GET_BULK_COUNT;
 
             SNMPRequest request = SnmpObjectPool.TranslateRequest(_context, new string[] { _currentOid },
                 _queryType, nonReps, maxReps);
