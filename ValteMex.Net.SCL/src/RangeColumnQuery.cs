@@ -63,7 +63,7 @@ namespace ValteMex.Net.SCL
         {
             // set up query parameters
             _queryType = _context.SnmpVersion < 2 || _forceGetNext
-                ? SNMPQueryType.Next
+                ? SNMPQueryType.GetNext
                 : SNMPQueryType.GetBulk;
             // Version 1 has no bulk request, so it uses one non-repeater and no repetitions.
             int nonReps = _context.SnmpVersion < 2 ? 1 : 0;

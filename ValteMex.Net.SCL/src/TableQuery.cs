@@ -58,7 +58,7 @@ namespace ValteMex.Net.SCL
         private void InternalBeginGetData(bool forceUseGetNext)
         {
             _queryType = _context.SnmpVersion < 2 || forceUseGetNext
-                ? SNMPQueryType.Next
+                ? SNMPQueryType.GetNext
                 : SNMPQueryType.GetBulk;
             int nonReps = _context.SnmpVersion < 2 ? 1 : 0;
             int maxReps = _context.SnmpVersion < 2 ? 0 : SnmpUtils.GET_BULK_COUNT;

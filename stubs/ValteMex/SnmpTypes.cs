@@ -7,14 +7,13 @@ using System.Net;
 namespace ValteMex.Net.SNMP
 {
     /// <summary>
-    /// Get and WalkGetList read the listed OIDs; GetNext, Next and Walk read the OID after each;
+    /// Get and WalkGetList read the listed OIDs; GetNext and Walk read the OID after each;
     /// GetBulk reads with non-repeaters and max-repetitions; Set writes each OID's string from Values.
     /// </summary>
     public enum SNMPQueryType
     {
         Get,
         GetNext,
-        Next,
         Walk,
         WalkGetList,
         GetBulk,
