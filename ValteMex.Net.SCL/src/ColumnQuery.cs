@@ -27,9 +27,7 @@ namespace ValteMex.Net.SCL {
 				// Throws FormatException or OverflowException early when the last OID element is
 				// not a 32-bit integer. The result itself is discarded.
 				Convert.ToInt32(oid.Substring(oid.LastIndexOf('.') + 1));
-				var tmp = new OidValue(oid);
-
-				this._oids.Add(tmp);
+				this._oids.Add(new OidValue(oid));
 			}
 			// Columns must be sorted, because the callback consumes them in order against sorted
 			// results.

@@ -108,10 +108,10 @@ namespace ValteMex.Net.SCL
                     foreach (string col in colgroup.Split(','))
                     {
                         string trimmed = col.Trim();
-                        int test = 0;
+                        int colNum = 0;
                         // The regex already limits columns to digits, but a value too large for an
                         // int still fails here.
-                        if (!int.TryParse(trimmed.Trim(), out test)) return false;
+                        if (!int.TryParse(trimmed.Trim(), out colNum)) return false;
 
                         columnOids.Add(tableOid + ".1." + trimmed.Trim());
                     }

@@ -149,10 +149,10 @@ namespace ValteMex.Net.SCL
                 {
                     string oidDiff = val.Oid.Remove(0, parent.Oid.Length + 1);
 
-                    int test = 0;
-                    if (int.TryParse(oidDiff, out test))
+                    int index = 0;
+                    if (int.TryParse(oidDiff, out index))
                     {
-                        curMaxIdx = Math.Max(curMaxIdx, test);
+                        curMaxIdx = Math.Max(curMaxIdx, index);
                     }
                 }
             }

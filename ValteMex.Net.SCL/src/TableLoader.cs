@@ -318,7 +318,7 @@ namespace ValteMex.Net.SCL
             Dictionary<string, DataRow> indexToRowMap = new Dictionary<string, DataRow>(values.Count / table.Columns.Count);
             string index;
             DataRow row;
-            string tmp;
+            string parsedValue;
             foreach (OidValue val in values)
             {
                 // Values outside every table are logged and skipped.
@@ -337,9 +337,9 @@ namespace ValteMex.Net.SCL
                     // Any OID accepted by TryExtractIndex must also be in the column map built
                     // from the same roots, or this lookup throws KeyNotFoundException.
                     indexToRowMap[index][valueOidToColumnNameMap[val.Oid]] = ChangeType(val.Value, table.Columns[valueOidToColumnNameMap[val.Oid]].DataType);
-                    if (this.UseCiscoType(val, out tmp))
+                    if (this.UseCiscoType(val, out parsedValue))
                     {
-                        indexToRowMap[index][valueOidToColumnNameMap[val.Oid]] = tmp;
+                        indexToRowMap[index][valueOidToColumnNameMap[val.Oid]] = parsedValue;
                     }
                     else if (UseHexColumn(val.ValueType))
                     {
