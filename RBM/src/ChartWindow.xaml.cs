@@ -50,7 +50,7 @@ namespace RBM
         /// Becomes true after the first result with both directions valid; until then only results
         /// with an invalid direction are plotted, and a NoData result resets it.
         /// </summary>
-        bool _flag;
+        bool _hadValidResult;
 
         string _upsellUrl;
         const string UpsellId = "NPM_upsell_button";
@@ -191,8 +191,7 @@ namespace RBM
                 (PresentationSource.FromVisual(this) as HwndSource).CompositionTarget.RenderMode = System.Windows.Interop.RenderMode.SoftwareOnly;
             }
 
-            System.Windows.Interop.WindowInteropHelper wih = new System.Windows.Interop.WindowInteropHelper(this);
-            IntPtr handle = wih.Handle;
+            IntPtr handle = new WindowInteropHelper(this).Handle;
             // -20 is the extended window style index; OR-ing in 0x80 adds the tool-window flag to
             // the existing styles.
             int style = NativeMethods.GetWindowLong(handle, -20);
@@ -322,7 +321,7 @@ namespace RBM
         public void UpdateStats()
         {
             // ChartWindow.UpdateStats is only called by PollTask.Timer_Tick, by updating stats we modify
-            // some properties of W1F control and as a consequence we invalidate (thus redraw) the control
+            // some properties of WinForms control and as a consequence we invalidate (thus redraw) the control
             // from the main thread which is not allowed. Therefore to avoid freezes we use the application dispatcher
             // with Background priority to change the properties of the charting control
             Dispatcher.BeginInvoke(new Action(() =>
@@ -344,7 +343,7 @@ namespace RBM
                                 if (result.NoData)
                                 {
                                     _delayedResults.Clear();
-                                    _flag = false;
+                                    _hadValidResult = false;
                                 }
 
                                 // Counted before NormalizeResults and Clear, so the spike check
@@ -363,7 +362,7 @@ namespace RBM
                                     }
                                 }
 
-                                if (_flag || !result.IsTrafficInValid || !result.IsTrafficOutValid)
+                                if (_hadValidResult || !result.IsTrafficInValid || !result.IsTrafficOutValid)
                                 {
                                     // A reading above the interface speed counts as a spike; it is
                                     // normalized against the previous result unless already
@@ -378,7 +377,7 @@ namespace RBM
                                     }
                                     InsertData(result);
                                 }
-                                _flag |= (result.IsTrafficInValid && result.IsTrafficOutValid);
+                                _hadValidResult |= (result.IsTrafficInValid && result.IsTrafficOutValid);
                                 UpdateStatus(result);
                             }
                             else
@@ -538,12 +537,12 @@ namespace RBM
             // (previously), but again ChartWindow.Initialize() may take even
             // more longer time after you open first chart, after closing which
             // the ChartWindow will be disposed, but when the new one will be
-            // opened there may not be enough time for W1F control to initialize
+            // opened there may not be enough time for WinForms control to initialize
             // completely (hence the ChartWindow.Update call will not be able to
             // fix it), the same issue appears when you add HorizontaLine annotation
             // the chart would not show up unless there is a drag over. This
             // issue is tricky because for different computing settings (Time when
-            // considerable to execute W1F control initialization process) we need
+            // considerable to execute WinForms control initialization process) we need
             // to add different time interval before calling ChartWindow.Update.
             // We have found the perfect solution for this, at the moment when the
             // source control (WindowsFormsHost1) is loaded we visualize it from the
