@@ -55,7 +55,7 @@ namespace RBM
         CredentialTestResult _testResult = new CredentialTestResult() { ResultType = CredentialTestResultType.Failed };
         List<PI_Interface> _pInterfaces = new List<PI_Interface>();
         ObservableCollection<PI_Interface> _interfacesList = new ObservableCollection<PI_Interface>();
-        String swlogoLink = "http://www.publisher.example";
+        String rateLink = "http://www.publisher.example";
 
 
         bool _closing = false;
@@ -565,8 +565,8 @@ namespace RBM
 
             if (Settings.ShowTrayNotifications)
             {
-                _trayIcon.ShowBalloonTip(5000, string.Format("{0} is still running!", "Real-Time Bandwidth Monitor"),
-                                         string.Format("{0} will run in system tray so polling will continue.\r\n\r\nClick anywhere inside of this notification to prevent it displaying in the future.", "Real-Time Bandwidth Monitor"),
+                _trayIcon.ShowBalloonTip(5000, string.Format("{0} is still running!", App.ApplicationName),
+                                         string.Format("{0} will run in system tray so polling will continue.\r\n\r\nClick anywhere inside of this notification to prevent it displaying in the future.", App.ApplicationName),
                                          WinForms.ToolTipIcon.Info);
             }
         }
@@ -723,7 +723,7 @@ namespace RBM
             // why this is done here and not in the constructor.
             if (Settings.SoftwareGraphicsOverride)
             {
-               ((HwndTarget)((PresentationSource.FromVisual(this) as HwndSource)).CompositionTarget).RenderMode = RenderMode.SoftwareOnly;
+               (PresentationSource.FromVisual(this) as HwndSource).CompositionTarget.RenderMode = RenderMode.SoftwareOnly;
              }
 
             Logger.Log.Debug("Application started--------------------------");        
@@ -835,12 +835,12 @@ namespace RBM
                     if (((TabItem)tcTabs.SelectedItem).Name == "tiSettings")
                     {
                         string imgUrl = @"pack://application:,,,/RealtimeBandwidthMonitor;component/Images/gear2.png";
-                        imgSettingsGear.Source = new BitmapImage(new Uri(imgUrl)); ;
+                        imgSettingsGear.Source = new BitmapImage(new Uri(imgUrl));
                     }
                     else
                     {
                         string imgUrl = @"pack://application:,,,/RealtimeBandwidthMonitor;component/Images/gear_inactive.png";
-                        imgSettingsGear.Source = new BitmapImage(new Uri(imgUrl)); ;
+                        imgSettingsGear.Source = new BitmapImage(new Uri(imgUrl));
                     }
                     if (this.IsInitialized == true)
                     {
@@ -885,11 +885,10 @@ namespace RBM
 
         private void DisableMaximizeButton()
         {
-            WindowInteropHelper wih = new WindowInteropHelper(this);
-            IntPtr hWnd = wih.Handle;
-            int msgWindowLongPtr = NativeMethods.GetWindowLongPtr(hWnd, NativeMethods.GWL_STYLE);
+            IntPtr hWnd = new WindowInteropHelper(this).Handle;
+            int style = NativeMethods.GetWindowLongPtr(hWnd, NativeMethods.GWL_STYLE);
 
-            NativeMethods.SetWindowLongPtr(hWnd, NativeMethods.GWL_STYLE, msgWindowLongPtr & (~NativeMethods.WS_MAXIMIZEBOX));
+            NativeMethods.SetWindowLongPtr(hWnd, NativeMethods.GWL_STYLE, style & (~NativeMethods.WS_MAXIMIZEBOX));
         }
 
         private void textUpdateFacebook_MouseUp(object sender, MouseButtonEventArgs e)
@@ -926,11 +925,11 @@ namespace RBM
 
             try
             {
-                System.Diagnostics.Process.Start(swlogoLink);
+                System.Diagnostics.Process.Start(rateLink);
             }
             catch (Exception ex)
             {
-                Logger.Log.Error("Failed to start" + swlogoLink + ": " + ex);
+                Logger.Log.Error("Failed to start" + rateLink + ": " + ex);
             }
         }
 
@@ -955,8 +954,7 @@ namespace RBM
         {
             if (e.Key == Key.Escape)
             {
-                var selectedTab = tcTabs.SelectedIndex;
-                if (selectedTab == 1)
+                if (tcTabs.SelectedIndex == 1)
                 {
                     if (this.grdDetailCredentials.IsEnabled)
                     {
@@ -1055,13 +1053,13 @@ namespace RBM
             
             WinForms.ContextMenuStrip contextMenu = new WinForms.ContextMenuStrip();
             contextMenu.Items.AddRange(new WinForms.ToolStripItem[]{
-                new WinForms.ToolStripMenuItem(string.Format("Show {0} configuration", "Real-Time Bandwidth Monitor"), null, OnShowMIClick),
+                new WinForms.ToolStripMenuItem(string.Format("Show {0} configuration", App.ApplicationName), null, OnShowMIClick),
                 new WinForms.ToolStripMenuItem("Add interface...", null, OnAddInterfaceClick),
                 new WinForms.ToolStripMenuItem("Chart Windows", null),                
                 new WinForms.ToolStripSeparator(),
                 new WinForms.ToolStripMenuItem("Autostart with Windows", null, OnAutostartMIClick) { Checked = Settings.Autostart},
                 new WinForms.ToolStripSeparator(),
-                new WinForms.ToolStripMenuItem(string.Format("About {0}...", "Real-Time Bandwidth Monitor"), null, OnAboutMIClick),
+                new WinForms.ToolStripMenuItem(string.Format("About {0}...", App.ApplicationName), null, OnAboutMIClick),
                 new WinForms.ToolStripMenuItem("Thwack user forum", null, OnThwackMIClick),
                 new WinForms.ToolStripSeparator(),
                 new WinForms.ToolStripMenuItem("Exit", null, OnExitMIClick)
@@ -1117,8 +1115,8 @@ namespace RBM
             if (!WebBug.HasManifest)
             {
                 this.imgSwLogo.ToolTip = "www.publisher.example";
-                this.swlogoLink = "http://www.publisher.example";
-                this.shareContent.RateLink = this.swlogoLink;
+                this.rateLink = "http://www.publisher.example";
+                this.shareContent.RateLink = this.rateLink;
                 return;
 
             }
@@ -1131,8 +1129,8 @@ namespace RBM
                 if (string.IsNullOrEmpty(action.Title) == false)
                 {
                     // set the rate link from the manifest
-                    this.swlogoLink = action.Url;
-                    this.shareContent.RateLink = this.swlogoLink;
+                    this.rateLink = action.Url;
+                    this.shareContent.RateLink = this.rateLink;
                     // The share pop-up moves down 44 pixels for each manifest tab, so it stays
                     // under the tab strip.
                     this.shareContent.Margin = new Thickness(10, 170 + (WebBug.TabItems.Count * 44), 0, 0);
@@ -1161,14 +1159,14 @@ namespace RBM
                     newTabItem.Header = GetTabItemHeader(item.Key, false, null, WebBug.TextRelation.Overlay);                
                 }
 
-                Uri imageUrl = new Uri(item.Value.Url, UriKind.Absolute);
+                Uri tabUrl = new Uri(item.Value.Url, UriKind.Absolute);
                 WebContentControl webContent = new WebContentControl();
                 
                 EventHandler tabContentLoader = null;
                 tabContentLoader = (o, e) =>
                     {
                         dpDesc.RemoveValueChanged(newTabItem, tabContentLoader);
-                        webContent.LoadUrl(imageUrl.ToString());
+                        webContent.LoadUrl(tabUrl.ToString());
                     };
 
                 newTabItem.Content = webContent;
@@ -1181,7 +1179,7 @@ namespace RBM
 
                         try
                         {
-                            System.Diagnostics.Process.Start(imageUrl.ToString());
+                            System.Diagnostics.Process.Start(tabUrl.ToString());
                         }
                         catch (Exception)
                         {
@@ -1476,7 +1474,7 @@ namespace RBM
        
         /// <summary>
         /// This clears the list and then starts discovery for every interface. Results arrive
-        /// through InterfaceDscStatusHandler and DiscoveryFinishedHandler on other threads.
+        /// through DiscoveryProgressHandler and DiscoveryFinishedHandler on other threads.
         /// </summary>
         public void DiscoverInterfaces()
         {   
@@ -1507,10 +1505,10 @@ namespace RBM
                 _discovery = new InterfaceDiscovery(_host);
             }
 
-            _discoveryCancel = _discovery.BeginDiscoveryForAll(InterfaceDscStatusHandler, DiscoveryFinishedHandler, null);
+            _discoveryCancel = _discovery.BeginDiscoveryForAll(DiscoveryProgressHandler, DiscoveryFinishedHandler, null);
         }
 
-        void InterfaceDscStatusHandler(object sender, IfDiscoveryProgressArgs e)
+        void DiscoveryProgressHandler(object sender, IfDiscoveryProgressArgs e)
         {
             // Callbacks from a discovery that has since been replaced are ignored by comparing the
             // sender with the current _discovery.
@@ -1578,11 +1576,11 @@ namespace RBM
         {
             if (this.IsInitialized == true)
             {
-                bool isCommVisible = cbSNMPVersion.SelectedIndex == 1;
+                bool isV3 = cbSNMPVersion.SelectedIndex == 1;
 
-                txtCommunity.Visibility = tbCommunity.Visibility = txtShowHideCommunity.Visibility = (isCommVisible) ? Visibility.Collapsed : Visibility.Visible;
-                cbSNMPV3Creds.Visibility = tbSelectCreds.Visibility = (isCommVisible) ? Visibility.Visible : Visibility.Collapsed;
-                grdWizardCreds.Visibility = (isCommVisible && cbSNMPV3Creds.SelectedIndex == 0) ? Visibility.Visible : Visibility.Collapsed;
+                txtCommunity.Visibility = tbCommunity.Visibility = txtShowHideCommunity.Visibility = (isV3) ? Visibility.Collapsed : Visibility.Visible;
+                cbSNMPV3Creds.Visibility = tbSelectCreds.Visibility = (isV3) ? Visibility.Visible : Visibility.Collapsed;
+                grdWizardCreds.Visibility = (isV3 && cbSNMPV3Creds.SelectedIndex == 0) ? Visibility.Visible : Visibility.Collapsed;
 
                 ClearDeviceInfoErrors();
                 OnDeviceInfoChanged();
@@ -1593,8 +1591,8 @@ namespace RBM
         {
             if (this.IsInitialized == true)
             {
-                bool isCommVisible = cbSNMPVersion.SelectedIndex == 1;
-                grdWizardCreds.Visibility = (isCommVisible && cbSNMPV3Creds.SelectedIndex == 0) ? Visibility.Visible : Visibility.Collapsed;
+                bool isV3 = cbSNMPVersion.SelectedIndex == 1;
+                grdWizardCreds.Visibility = (isV3 && cbSNMPV3Creds.SelectedIndex == 0) ? Visibility.Visible : Visibility.Collapsed;
                 ClearDeviceInfoErrors();
                 OnDeviceInfoChanged();
             }
@@ -1611,8 +1609,8 @@ namespace RBM
                 {
                     // This name check ignores case, as DiscoverInterfaces does when it adds the
                     // credential to the pool.
-                    var nm = (from _cp in this.CredentialPool.Credentials where _cp.Name.ToLower() == SNMPV3CredentialInfo.WizardInstance.Name.Trim().ToLower() select _cp.Name).ToList();
-                    if (nm.Any())
+                    var sameNames = (from cred in this.CredentialPool.Credentials where cred.Name.ToLower() == SNMPV3CredentialInfo.WizardInstance.Name.Trim().ToLower() select cred.Name).ToList();
+                    if (sameNames.Any())
                     {
                         MessageBox.Show("Credential with the same name already exists.", "Real-Time Bandwidth Monitor", MessageBoxButton.OK, MessageBoxImage.Warning);
                         return;
@@ -1673,7 +1671,7 @@ namespace RBM
             List<ChartWindow> newWindows = new List<ChartWindow>();
             
             //First we should check if any of the interfaces selected don't have speed populated
-            List<PI_Interface> interfacesWithBadSpeed = _pInterfaces.Where(pi => pi.SpeedAtDiscovery == 0).Select(pi=>pi).ToList();
+            List<PI_Interface> interfacesWithBadSpeed = _pInterfaces.Where(pi => pi.SpeedAtDiscovery == 0).ToList();
             //if so, we need to post a modal for each such interface where user needs to enter the speed explicitly
             foreach (PI_Interface pInterface in interfacesWithBadSpeed)
             {
@@ -1795,7 +1793,7 @@ namespace RBM
                 {
                     if (interfaceSkipped)
                     {
-                        MessageBox.Show(string.Format("Some of selected interfaces are already monitored and will be skipped."), "Real-Time Bandwidth Monitor", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                        MessageBox.Show("Some of selected interfaces are already monitored and will be skipped.", "Real-Time Bandwidth Monitor", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                     }
 
                     txtDeviceName.Text = string.Format("Device: {0} [{1}]", _host.DisplayName, _host.Name);
@@ -1806,7 +1804,7 @@ namespace RBM
                 }
                 else
                 {
-                    MessageBox.Show(string.Format("All of selected interfaces are already monitored.\r\nSelect other interfaces in order to continue"), "Real-Time Bandwidth Monitor", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                    MessageBox.Show("All of selected interfaces are already monitored.\r\nSelect other interfaces in order to continue", "Real-Time Bandwidth Monitor", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                 }
             }            
         }
@@ -1851,8 +1849,7 @@ namespace RBM
 
             PollTaskInfo info = new PollTaskInfo() { HostID = host.Guid, PI_Interface = pInterface, Warning = warning, Critical = critical, WindowLocation = DefaultChartLocation };
             info.LimitType = rbDataLimit.IsChecked == true ? "Data" : "Time";
-            int limit = rbDataLimit.IsChecked == true ? txtLimitDatapoints.Value : txtLimitTime.Value;
-            info.MaxPointsLimit = limit;
+            info.MaxPointsLimit = rbDataLimit.IsChecked == true ? txtLimitDatapoints.Value : txtLimitTime.Value;
 
             return info;
         }
@@ -1876,7 +1873,7 @@ namespace RBM
         ChartWindow CreateChartWindow(PollTask task, PollTaskInfo info, bool showWindow)
         {
             ChartWindow window = new ChartWindow();
-            window.Closed += new EventHandler(window_Closed);
+            window.Closed += new EventHandler(chartWindow_Closed);
             window.Task = task;
             window.PollTaskInfo = info;
             window.Initialize();
@@ -1952,10 +1949,10 @@ namespace RBM
         /// Unhooks the handler, then drops the chart's interface from its poll task, removes its
         /// tray entry, and recomputes the tray icon. This runs however the chart was closed.
         /// </summary>
-        void window_Closed(object sender, EventArgs e)
+        void chartWindow_Closed(object sender, EventArgs e)
         {
             ChartWindow window = sender as ChartWindow;
-            window.Closed -= new EventHandler(window_Closed);
+            window.Closed -= new EventHandler(chartWindow_Closed);
 
             ChartWindows.Remove(window);
             TaskManager.RemoveInterfacesFromTask(window.Task, new List<PI_Interface>() { window.PollTaskInfo.PI_Interface });
@@ -2152,7 +2149,7 @@ namespace RBM
             
             result.V3Credential.Username = SNMPV3CredentialInfo.WizardInstance.Username.Trim();
             result.V3Credential.ContextName = SNMPV3CredentialInfo.WizardInstance.Context.Trim();
-            result.V3Credential.AuthType = (SNMPAuth)(byte)cbSNMPAuthenticationW.SelectedIndex;                        
+            result.V3Credential.AuthType = (SNMPAuth)cbSNMPAuthenticationW.SelectedIndex;                        
             
             if (cbSNMPAuthenticationPasswordW.IsChecked == true)
             {
@@ -2165,7 +2162,7 @@ namespace RBM
                 result.V3Credential.AuthKey = string.Empty;
             }
             
-            result.V3Credential.PrivacyType = ((SNMPPriv)(byte)cbSNMPEncryptionW.SelectedIndex);
+            result.V3Credential.PrivacyType = (SNMPPriv)cbSNMPEncryptionW.SelectedIndex;
             
             if (cbSNMPEncryptionPasswordW.IsChecked == true)
             {
@@ -2562,10 +2559,10 @@ namespace RBM
             {
                 bool isNew = _editingCredential == null;
                 string name = SNMPV3CredentialInfo.Instance.Name.Trim();
-                var nm = (from _cp in this.CredentialPool.Credentials 
-                          where _cp.Name == name && !ReferenceEquals(_cp, _editingCredential) select _cp.Name).ToList(); //you only have a problem if you save it as one that isn't the one we're changing.
+                var sameNames = (from cred in this.CredentialPool.Credentials 
+                          where cred.Name == name && !ReferenceEquals(cred, _editingCredential) select cred.Name).ToList(); //you only have a problem if you save it as one that isn't the one we're changing.
                           
-                if (!nm.Any())
+                if (!sameNames.Any())
                 {
                     _editingCredential = BuildCredential(_editingCredential);
 
@@ -2663,7 +2660,7 @@ namespace RBM
             if (result.V3Credential == null) result.V3Credential = new CV3SessionHandle();
             result.V3Credential.Username = SNMPV3CredentialInfo.Instance.Username.Trim();
             result.V3Credential.ContextName = SNMPV3CredentialInfo.Instance.Context.Trim();
-            result.V3Credential.AuthType = (SNMPAuth)(byte)cbSNMPAuthentication.SelectedIndex;
+            result.V3Credential.AuthType = (SNMPAuth)cbSNMPAuthentication.SelectedIndex;
 
             if (cbSNMPAuthenticationPassword.IsChecked == true)
             {
@@ -2676,7 +2673,7 @@ namespace RBM
                 result.V3Credential.AuthKey = string.Empty;
             }
 
-            result.V3Credential.PrivacyType = ((SNMPPriv)(byte)cbSNMPEncryption.SelectedIndex);
+            result.V3Credential.PrivacyType = (SNMPPriv)cbSNMPEncryption.SelectedIndex;
             
             if (cbSNMPEncryptionPassword.IsChecked == true)
             {
@@ -3023,14 +3020,14 @@ namespace RBM
         {
             try
             {
-                var webRequest = (HttpWebResponse)request.EndGetResponse(asynchronousResult);
+                var webResponse = (HttpWebResponse)request.EndGetResponse(asynchronousResult);
 
-                var responseStream = webRequest.GetResponseStream();
+                var responseStream = webResponse.GetResponseStream();
                 var sr = new StreamReader(responseStream);
                 var jsonStrResponse = sr.ReadToEnd();
                 responseStream.Close();
                 sr.Close();
-                webRequest.Close();
+                webResponse.Close();
 
                 var results = JsonConvert.DeserializeObject<Response>(jsonStrResponse);
 
