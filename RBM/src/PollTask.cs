@@ -196,10 +196,10 @@ namespace RBM
             _oldTime = GetSysUpTime(_oldData);
             _newTime = GetSysUpTime(_newData);
 
-            var d = _oldData != null ? (_newTime - _oldTime).TotalMilliseconds : Double.NaN;
+            var deltaTime = _oldData != null ? (_newTime - _oldTime).TotalMilliseconds : Double.NaN;
 
             Logger.Log.Info(String.Format("Poll data: Host={0} \t Deltatime={1}\r\n OldRow=\r\n{2}\r\n NewRow=\r\n{3}",
-                Host.IPAddress, d, GetDataTableData(_oldData), GetDataTableData(_newData)));
+                Host.IPAddress, deltaTime, GetDataTableData(_oldData), GetDataTableData(_newData)));
 
             lock (_syncObject)
             {
@@ -344,28 +344,28 @@ namespace RBM
         /// </summary>
         private Boolean GetStatus(DataTable row, Int32 index)
         {
-            String OID = string.Format("{0}.{1}", "1.3.6.1.2.1.2.2.1.8", index);
-            String OID2 = string.Format("{0}.{1}", "1.3.6.1.2.1.2.2.1.7", index);
+            String operStatusOid = string.Format("{0}.{1}", "1.3.6.1.2.1.2.2.1.8", index);
+            String adminStatusOid = string.Format("{0}.{1}", "1.3.6.1.2.1.2.2.1.7", index);
             Boolean ok = false;
 
             if (row != null)
             {
                 String value = string.Empty;
-                Int32 inStatus = -1;
+                Int32 operStatus = -1;
                 Int32 adminStatus = -1;
 
-                if (row.Columns.Contains(OID))
+                if (row.Columns.Contains(operStatusOid))
                 {
-                    value = row.Rows[0][OID].ToString();
+                    value = row.Rows[0][operStatusOid].ToString();
                 }
-                Int32.TryParse(value, out inStatus);
+                Int32.TryParse(value, out operStatus);
                 value = string.Empty;
-                if (row.Columns.Contains(OID2))
+                if (row.Columns.Contains(adminStatusOid))
                 {
-                    value = row.Rows[0][OID2].ToString();
+                    value = row.Rows[0][adminStatusOid].ToString();
                 }
                 Int32.TryParse(value, out adminStatus);
-                ok = (inStatus == 1 && adminStatus == 1);
+                ok = (operStatus == 1 && adminStatus == 1);
             }
 
             return ok;

@@ -291,9 +291,9 @@ namespace RBM
             }
         }
 
-        private void TasksQueueListener(Object obj)
+        private void TasksQueueListener(Object generation)
         {
-            while (_isRunning && (int)obj == _generation)
+            while (_isRunning && (int)generation == _generation)
             {
                 PollTask task = null;
                 int sleepTime;
@@ -306,7 +306,7 @@ namespace RBM
                         task = GetTaskFromQueue(out sleepTime);
                     }
 
-                    if (task == null && _isRunning && (int)obj == _generation)
+                    if (task == null && _isRunning && (int)generation == _generation)
                     {
                         // -1 means the queue was empty: wait until something is enqueued.
                         // Otherwise, sleep until the earliest task is due.
@@ -361,9 +361,9 @@ namespace RBM
             return task;
         }
 
-        private void ResponsesQueueListener(Object obj)
+        private void ResponsesQueueListener(Object generation)
         {
-            while (_isRunning && (int)obj == _generation)
+            while (_isRunning && (int)generation == _generation)
             {
                 PollTask task = null;
                 // As in TasksQueueListener, the check and the wait share the wait lock.
@@ -377,7 +377,7 @@ namespace RBM
                         }
                     }
 
-                    if (task == null && _isRunning && (int)obj == _generation)
+                    if (task == null && _isRunning && (int)generation == _generation)
                     {
                         Monitor.Wait(_responsesQueueSyncObject);
                     }

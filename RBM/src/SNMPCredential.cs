@@ -201,7 +201,7 @@ namespace RBM
 				throw new System.ArgumentNullException("element");
 			
 			foreach(XmlAttribute att in element.Attributes) { 
-				string name = att.Name.ToString().ToUpper(); 
+				string name = att.Name.ToUpper(); 
 				switch(name) { 
 					case "NAME": 
 						this._name = att.Value; 

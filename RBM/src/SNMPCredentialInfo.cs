@@ -82,7 +82,7 @@ namespace RBM
 		{
 			get
 			{
-				return ((int)_snmpFlags & (int)SNMPVersionFlags.V3) == (int)SNMPVersionFlags.V3;
+				return (_snmpFlags & SNMPVersionFlags.V3) == SNMPVersionFlags.V3;
 			}
 			set
 			{
@@ -107,7 +107,7 @@ namespace RBM
 		{
 			get
 			{
-				return ((int)_snmpFlags & (int)SNMPVersionFlags.V2) == (int)SNMPVersionFlags.V2;
+				return (_snmpFlags & SNMPVersionFlags.V2) == SNMPVersionFlags.V2;
 			}
 			set
 			{

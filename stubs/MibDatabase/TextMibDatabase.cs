@@ -26,10 +26,10 @@ namespace MibDatabase
         {
             foreach (string line in File.ReadAllLines(path))
             {
-                string[] f = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-                if (f.Length == 4 && !line.StartsWith("#"))
+                string[] fields = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                if (fields.Length == 4 && !line.StartsWith("#"))
                 {
-                    _rows.Add(new Row { Oid = f[0], Mib = f[1], Name = f[2], Kind = f[3] });
+                    _rows.Add(new Row { Oid = fields[0], Mib = fields[1], Name = fields[2], Kind = fields[3] });
                 }
             }
         }
